@@ -1,0 +1,250 @@
+using System;
+using System.Net;
+using System.Threading;
+using System.Collections;
+using System.Collections.Generic;
+using Microsoft.SensorServices.Rfid.Utilities;
+
+namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.Telrivia
+{
+   /// <summary>
+   /// Data for one discovered printer. The MAC address uses '-' separators.
+   /// </summary>
+   public class PrinterInfo
+   {
+      internal string macAddress = "";
+      internal IPAddress ipAddress = new IPAddress(0);
+      internal string printerName = "";
+      internal string printerType = "";
+
+      public PrinterInfo()
+      {
+      }
+   }
+
+   internal class SatoPrinterDiscoverer : IDisposable
+   {
+      /// <summary>
+      /// Default interval between scans, in seconds.
+      /// </summary>
+      internal const int DISCOVERY_INTERVAL = 60;
+
+
+      private ILogger logger;
+      public event PrinterDiscovered PrinterDiscovered;
+      public event Discovering Discovering;
+      public event DiscoveringCompleted DiscoveringCompleted;
+
+      internal const string PropertyDiscoveryInterval = "Discovery Interval";
+
+      public SatoPrinterDiscoverer(ILogger logger)
+         : this(logger, DISCOVERY_INTERVAL)
+      {
+
+      }
+
+      private Thread discoveryThread;
+      private bool processDiscovery = false;
+      public int discoveryInterval = DISCOVERY_INTERVAL;
+      private Hashtable printers = new Hashtable();
+
+      private int discoveryCycle = 0;
+
+
+      public SatoPrinterDiscoverer(ILogger logger, int discoveryInterval)
+      {
+         this.logger = logger;
+         this.discoveryInterval = discoveryInterval;
+
+         IxneVik.SATOGLFinder.SetLogger(logger);
+      }
+
+      #region IDisposable Members
+
+      public void Dispose()
+      {
+      }
+
+      #endregion
+
+      /// <summary>
+      /// This function of GL discoverey will be called when you want to make just one cycle of network scan for the SATO printer
+      /// </summary>
+      public void TriggerDiscovery(int triggerCycle)
+      {
+         // Does nothing while discovery is already running.
+         if (this.processDiscovery == true)
+         {
+            return;
+         }
+         StartDiscovery();
+
+         // The thread has just started, so discoveryCycle is normally still 0 here and discovery
+         // keeps running.
+         if (discoveryCycle >= triggerCycle)
+         {
+            StopDiscovery();
+         }
+      }
+
+      public void StartDiscovery()
+      {
+         try
+         {
+            this.logger.Info("SatoGLPrinterDiscoverer, start discovery");
+            // The cycle count is reset for each start.
+            this.discoveryCycle = 0;
+            processDiscovery = true;
+            this.discoveryThread = new Thread(new ThreadStart(Discovery));
+            this.discoveryThread.Name = "GLDiscovery_Thread_Sato";
+            this.discoveryThread.Start();
+
+         }
+         catch (Exception exc)
+         {
+            throw exc;
+         }
+      }
+
+      public void StopDiscovery()
+      {
+         this.logger.Info("SatoGLPrinterDiscoverer, stop discovery");
+         // Waits a fixed 3 seconds for the thread to notice the flag, but does not join it. The
+         // known-printer table is then cleared, so the next start reports every printer as new
+         // again.
+         processDiscovery = false;
+         DateTime dtStop = DateTime.Now;
+         while(((TimeSpan)(DateTime.Now - dtStop)).TotalSeconds < 3.0)
+         {
+            Thread.Sleep(100);
+         }
+
+         if (printers != null)
+         {
+            printers.Clear();
+         }
+      }
+
+      private void Discovery()
+      {
+         DateTime discoveryTime = DateTime.MinValue;
+         int nCount;
+         List<string[]> al_printer;
+         for (int i; processDiscovery == true; )
+         {
+            // discoveryTime starts at MinValue, so the first scan runs at once. Later scans run
+            // once per discoveryInterval, checked every 100 ms.
+            if (((TimeSpan)(DateTime.Now - discoveryTime)).TotalSeconds < discoveryInterval)
+            {
+               Thread.Sleep(100);
+               continue;
+            }
+
+            nCount = 0;
+
+            if (null != Discovering)
+            {
+               Discovering();
+            }
+
+            Thread.Sleep(100);
+
+            this.logger.Info("GLDiscovery, call search print server api");
+            nCount = IxneVik.SATOGLFinder.Discover();
+            al_printer = IxneVik.SATOGLFinder.ResultList;
+
+            this.logger.Info("GLDiscovery, " + nCount.ToString() + " print server(s) found");
+
+            if (null != DiscoveringCompleted)
+            {
+               DiscoveringCompleted();
+            }
+
+            Thread.Sleep(100);
+
+            // Each result row holds the address, name, MAC and type at indexes 0, 1, 2 and 3.
+            for (i = 0; i < nCount; i++)
+            {
+               PrinterInfo information = new PrinterInfo();
+               information.printerName = al_printer[i][1];
+               information.printerType = al_printer[i][3];
+               // IPAddress.Parse throws on a bad address, which ends the discovery thread.
+               information.macAddress = al_printer[i][2].Replace(':', '-');
+               information.ipAddress = IPAddress.Parse(al_printer[i][0]);
+
+               bool isLockTaken = false;
+               object objLock = null;
+               try
+               {
+                  Monitor.Enter(objLock = this.printers.SyncRoot, ref isLockTaken);
+
+                  // A printer is new only if both its MAC and its IP differ from every known
+                  // entry. A known printer only has its last-seen time refreshed.
+                  if (this.IsPrinterExist(information) == true)
+                  {
+                     this.printers[information] = DateTime.Now;
+                  }
+                  else
+                  {
+                     this.printers.Add(information, DateTime.Now);
+
+                     this.logger.Info("SatoGLPrinterDiscoverer, new printer found. Name : {0}, Type : {1}, Mac addr : {2}, Ip addr : {3}",
+                           information.printerName, information.printerType, information.macAddress, information.ipAddress.ToString());
+                     if (null != this.PrinterDiscovered)
+                     {
+                        // The event is raised while the table lock is held.
+                        this.PrinterDiscovered(information);
+                     }
+
+                     Thread.Sleep(100);
+                  }
+               }
+               finally
+               {
+                  if (isLockTaken == true)
+                  {
+                     Monitor.Exit(objLock);
+                  }
+               }
+            }
+
+            discoveryTime = DateTime.Now;
+            discoveryCycle++;
+            // Resets the counter before it can overflow.
+            if (discoveryCycle >= Int32.MaxValue)
+            {
+               discoveryCycle = 0;
+            }
+         }
+      }
+
+      private bool IsValidPrinter(PrinterInfo information)
+      {
+         foreach (Object key in this.printers.Keys)
+         {
+            PrinterInfo printInfo = ((PrinterInfo)key);
+            if (printInfo.macAddress == information.macAddress)
+            {
+               DateTime lastFind = (DateTime)this.printers[printInfo];
+               return ((TimeSpan)(DateTime.Now - lastFind)).TotalSeconds <= 30.0;
+            }
+         }
+
+         return false;
+      }
+
+      private bool IsPrinterExist(PrinterInfo information)
+      {
+         foreach (Object key in this.printers.Keys)
+         {
+            PrinterInfo printInfo = ((PrinterInfo)key);
+            if (printInfo.macAddress == information.macAddress && printInfo.ipAddress.ToString() == information.ipAddress.ToString())
+            {
+               return true;
+            }
+         }
+
+         return false;
+      }
+   }
+}
