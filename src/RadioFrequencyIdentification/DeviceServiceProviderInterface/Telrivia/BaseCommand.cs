@@ -1,4 +1,5 @@
 using System;
+using Microsoft.SensorServices.Rfid.Management;
 using Microsoft.SensorServices.Rfid.Utilities;
 using Microsoft.SensorServices.Rfid.Dspi.ProviderLibrary;
 using System.IO.SensorServices.Rfid.Client;
@@ -142,7 +143,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             catch (Exception e)
             {
                 // The stack trace is only logged at Extra level or higher.
-                if (baseLogger != null && baseLogger.CurrentLevel >= Level.Extra)
+                if (baseLogger != null && baseLogger.CurrentLevel >= EventLevel.Verbose)
                 {
                     baseLogger.Info(e.StackTrace);
                 }

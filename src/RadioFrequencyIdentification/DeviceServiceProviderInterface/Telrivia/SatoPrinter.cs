@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.IO.SensorServices.Rfid.Client;
+using Microsoft.SensorServices.Rfid.Management;
 using Microsoft.SensorServices.Rfid.Utilities;
 using Microsoft.SensorServices.Rfid.Dspi;
 
@@ -367,7 +368,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
         public override void SetupConnection(AuthenticationInformation authenticationInfo)
         {
-            if (this.logger.CurrentLevel >= LogLevel.Verbose)
+            if (this.logger.CurrentLevel >= EventLevel.Verbose)
             {
                 logger.Info("Opening printer connection - " + deviceInfo.DeviceId);
             }
@@ -401,7 +402,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
         public override void Close()
         {
-            if (this.logger.CurrentLevel >= LogLevel.Verbose)
+            if (this.logger.CurrentLevel >= EventLevel.Verbose)
             {
                 logger.Info("Closing Device connection - " + deviceInfo.DeviceId);
             }
@@ -422,7 +423,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             {
                 throw ProviderConstants.connectionDownException;
             }
-            if (this.logger.CurrentLevel >= LogLevel.Verbose)
+            if (this.logger.CurrentLevel >= EventLevel.Verbose)
             {
                 logger.Info("Closed Device connection - " + deviceInfo.DeviceId);
             }

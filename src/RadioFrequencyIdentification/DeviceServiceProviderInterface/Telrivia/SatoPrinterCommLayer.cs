@@ -444,7 +444,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         // Property reads for the air protocols ask the printer again. Any other
                         // name returns the cached value.
                         result = SendGetSupportedAirProtocolCommand();
-                        if (result != "")
+                        if (result == "")
                         {
                             GetCommand.Response = new GetPropertyResponse(new EntityProperty(new PropertyKey("RF", GetCommand.PropertyKey.PropertyName), this.properties.airProtocolSupported));
                         }
@@ -452,7 +452,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     else if (GetCommand.PropertyKey.PropertyName.ToUpper() == ("Air Protocols In Use").ToUpper())
                     {
                         result = SendGetCurrentAirProtocolCommand();
-                        if (result != "")
+                        if (result == "")
                         {
                             GetCommand.Response = new GetPropertyResponse(new EntityProperty(new PropertyKey("RF", GetCommand.PropertyKey.PropertyName), this.properties.airProtocolInUse));
                         }
@@ -1224,41 +1224,41 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     // Each of BOOT, 1, 2 and 3 .RPU must be present. Where a pattern matches
                     // several files, only the first path returned is used. A missing file is
                     // reported only after all four are checked, and the last missing one is named.
-                    if (Directory.GetFiles(Path.Combine(cmd.FirmwareUpgradePath, @"*BOOT.RPU")).Length == 0)
+                    if (Directory.GetFiles(cmd.FirmwareUpgradePath, @"*BOOT.RPU").Length == 0)
                     {
                         result = "One of the firmware upgrade file is missing '" + Path.Combine(cmd.FirmwareUpgradePath, @"*BOOT.RPU") + "'";
                         logger.Info(result);
                     }
                     else
                     {
-                        modulePath = Directory.GetFiles(Path.Combine(cmd.FirmwareUpgradePath, @"*BOOT.RPU"))[0];
+                        modulePath = Directory.GetFiles(cmd.FirmwareUpgradePath, @"*BOOT.RPU")[0];
                     }
-                    if (Directory.GetFiles(Path.Combine(cmd.FirmwareUpgradePath, @"*1.RPU")).Length == 0)
+                    if (Directory.GetFiles(cmd.FirmwareUpgradePath, @"*1.RPU").Length == 0)
                     {
                         result = "One of the firmware upgrade file is missing '" + Path.Combine(cmd.FirmwareUpgradePath, @"*1.RPU") + "'";
                         logger.Info(result);
                     }
                     else
                     {
-                        rupOnePath = Directory.GetFiles(Path.Combine(cmd.FirmwareUpgradePath, @"*1.RPU"))[0];
+                        rupOnePath = Directory.GetFiles(cmd.FirmwareUpgradePath, @"*1.RPU")[0];
                     }
-                    if (Directory.GetFiles(Path.Combine(cmd.FirmwareUpgradePath, @"*2.RPU")).Length == 0)
+                    if (Directory.GetFiles(cmd.FirmwareUpgradePath, @"*2.RPU").Length == 0)
                     {
                         result = "One of the firmware upgrade file is missing '" + Path.Combine(cmd.FirmwareUpgradePath, @"*2.RPU") + "'";
                         logger.Info(result);
                     }
                     else
                     {
-                        rupTwoPath = Directory.GetFiles(Path.Combine(cmd.FirmwareUpgradePath, @"*2.RPU"))[0];
+                        rupTwoPath = Directory.GetFiles(cmd.FirmwareUpgradePath, @"*2.RPU")[0];
                     }
-                    if (Directory.GetFiles(Path.Combine(cmd.FirmwareUpgradePath, @"*3.RPU")).Length == 0)
+                    if (Directory.GetFiles(cmd.FirmwareUpgradePath, @"*3.RPU").Length == 0)
                     {
                         result = "One of the firmware upgrade file is missing '" + Path.Combine(cmd.FirmwareUpgradePath, @"*3.RPU") + "'";
                         logger.Info(result);
                     }
                     else
                     {
-                        rupThreePath = Directory.GetFiles(Path.Combine(cmd.FirmwareUpgradePath, @"*3.RPU"))[0];
+                        rupThreePath = Directory.GetFiles(cmd.FirmwareUpgradePath, @"*3.RPU")[0];
                     }
 
                     if (result.Length > 0)
@@ -1304,9 +1304,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     this.handleAsynchronousFirmwareUpdate(updateProcessEvent);
 
                     int i = 1;
-                    // Progress is reported against all four files. Only the three RUP files send
-                    // progress events, so the final percentage stays below 1 by the share of the
-                    // boot module.
+                    // Progress is reported against all four files; the boot module counts as sent
+                    // before the three RUP files send their progress events.
                     int totalLen = moduleContent.Length + rupOneContent.Length + rupTwoContent.Length + rupThreeContent.Length;
                     int sentLen = 0;
                     this.delay(100, 100);
@@ -1322,6 +1321,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         return resparam;
                     }
                     this.SendCommand(moduleContent);
+                    sentLen = moduleContent.Length;
 
                     for (; i <= 3; i++)
                     {
@@ -1598,6 +1598,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     sndCommand.Append((char)27);
                     sndCommand.Append("Z");
                     this.readTagData = "";
+                    this.ackStatus = '\0';
                     currentPrinterCommand = ProviderCommand.GetPrintTemplate;
                     this.SendCommand(sndCommand.ToString());
                     logger.Info("command sent, some reponse is expected from the printer {0}", sndCommand.ToString());
@@ -1651,7 +1652,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             {
                 try
                 {
-                    this.printTempateNames.Clear();
+                    this.printTemplates = new Collection<byte[]>();
                     string result = "";
                     GetAllPrintTemplatesCommand cmd = (GetAllPrintTemplatesCommand)command;
                     StringBuilder sndCommand = new StringBuilder();
@@ -2318,9 +2319,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             {
                 currentPrinterCommand = ProviderCommand.Unknown;
             }
-            // Returns the array's type name, not its items. Callers test only whether the string
-            // is empty, and a non-empty string makes SendGetPropertyCommand report an error.
-            return properties.airProtocolSupported.ToString();
+            return "";
         }
 
         /// <summary>
@@ -2367,7 +2366,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 currentPrinterCommand = ProviderCommand.Unknown;
             }
 
-            return properties.airProtocolInUse.ToString();
+            return "";
         }
 
         /// <summary>
@@ -2761,7 +2760,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             // always what gets stored.
             try
             {
-                tagDataInAsc = Encoding.ASCII.GetString(HexUtilities.HexDecode(bufStr));
+                tagDataInAsc = Encoding.ASCII.GetString(ProviderHelper.HexDecode(bufStr));
             }
             catch 
             {
@@ -2811,7 +2810,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     {
                         return;
                     }
-                    modulestatus = rxString.Substring(statusHeaderIndex, statusTrailerIndex - (statusHeaderIndex + 1));
+                    modulestatus = rxString.Substring(statusHeaderIndex + 1, statusTrailerIndex - (statusHeaderIndex + 1));
 
                 }
                 logger.Info("Module status code : " + modulestatus);
@@ -2852,7 +2851,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
                 if (modulestatus.Length >= 3)
                 {
-                    rfidProps.outputPower = modulestatus.Substring(0, 3);
+                    rfidProps.internalRetry = modulestatus.Substring(0, 3);
                     modulestatus = modulestatus.Substring(3);
                 }
 
@@ -3139,9 +3138,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             {
                 logger.Info("NAK received for GetPrintTemplate command");
                 rxString = "";
-                // The NAK case sets ackStatus to ETX, not NAK. SendGetPrintTemplateCommand tests
-                // for NAK, so it returns the previous printTemplate rather than an empty array.
-                this.ackStatus = (char)0x03;
+                this.ackStatus = (char)0x15;
                 this.callCompleteEvent.Set();
                 return;
             }
@@ -3252,8 +3249,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             outStr = outStr.Trim().Replace('\0', ' ');
             // The body holds several templates back to back, each running from ESC A to ESC Z.
             // They are cut at each ESC Z, and the 2 characters of ESC Z are kept in each piece. If
-            // no ESC Z follows the next ESC A, the rest is dropped. printTemplates is never
-            // cleared here, so results from earlier calls remain in the collection.
+            // no ESC Z follows the next ESC A, the rest is dropped.
             String tmpPrintTemplateStr = outStr.Replace("[/G,2]", "");
             String singlePrintTemplateStr = "";
             int endOfLabelIndex = 0;
@@ -3710,8 +3706,6 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 logger.Info("Firmware version : " + properties.firmware.ToString());
                 propertyProfile.Add(new PropertyKey("General", "Location"), this.properties.location);
                 logger.Info("Firmware version : " + properties.location.ToString());
-                propertyProfile.Add(new PropertyKey("General", "Location"), this.properties.description);
-                logger.Info("Firmware version : " + properties.description.ToString());
                 propertyProfile.Add(new PropertyKey("RF", "Air Protocols Supported"), properties.airProtocolSupported);
                 logger.Info("Air Protocols Supported : " + properties.airProtocolSupported);
                 propertyProfile.Add(new PropertyKey("RF", "Air Protocols In Use"), properties.airProtocolInUse);

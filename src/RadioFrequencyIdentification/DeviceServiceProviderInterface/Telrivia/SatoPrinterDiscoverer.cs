@@ -79,12 +79,12 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
          }
          StartDiscovery();
 
-         // The thread has just started, so discoveryCycle is normally still 0 here and discovery
-         // keeps running.
-         if (discoveryCycle >= triggerCycle)
+         // Waits until the thread has finished the cycles asked for, then stops it.
+         while (processDiscovery && discoveryCycle < triggerCycle)
          {
-            StopDiscovery();
+            Thread.Sleep(100);
          }
+         StopDiscovery();
       }
 
       public void StartDiscovery()

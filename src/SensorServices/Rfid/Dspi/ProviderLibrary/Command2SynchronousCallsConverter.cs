@@ -4,9 +4,8 @@ using System.IO.SensorServices.Rfid.Client;
 using System.Reflection;
 using System.Threading;
 
+using Microsoft.SensorServices.Rfid.Management;
 using Microsoft.SensorServices.Rfid.Utilities;
-using Microsoft.SensorServices.Rfid.Client;
-using Microsoft.SensorServices.Rfid.ProviderLibrary;
 
 namespace Microsoft.SensorServices.Rfid.Dspi.ProviderLibrary
 {
@@ -121,7 +120,7 @@ namespace Microsoft.SensorServices.Rfid.Dspi.ProviderLibrary
                         // the timeout path tell whether a response already went out.
                         lock (this)
                         {
-                            responseManager.AddResponse(reader, command.Id, commandResponse);
+                            responseManager.AddResponse(reader, command.Id, commandResponse, null);
                             responseAdded = true;
                         }
                     }
@@ -148,7 +147,7 @@ namespace Microsoft.SensorServices.Rfid.Dspi.ProviderLibrary
                     if (!(e is ThreadAbortException))
                     {
                         logger.Error("Message " + command + " from reader " + reader.DeviceInformation.DeviceId + "  throwed an exception: " + e.Message);
-                        if(logger.CurrentLevel >= LogLevel.Debug)
+                        if(logger.CurrentLevel >= EventLevel.Verbose)
                         {
                             logger.Info(e.StackTrace);
                         }
@@ -212,14 +211,14 @@ namespace Microsoft.SensorServices.Rfid.Dspi.ProviderLibrary
                                             {
                                                 thread.Abort();
                                             }
-                                            if(logger.CurrentLevel >= LogLevel.Debug)
+                                            if(logger.CurrentLevel >= EventLevel.Verbose)
                                                 logger.Info("Message " + commandToProcess + " from reader " + messageOwner.DeviceInformation.DeviceId + "  executed.");
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    if (logger.CurrentLevel >= LogLevel.Debug)
+                                    if (logger.CurrentLevel >= EventLevel.Verbose)
                                     {
                                         logger.Info("Message " + commandToProcess +
                                                         " from reader " +

@@ -2,6 +2,7 @@
    {
    using System;
    using Microsoft.SensorServices.Rfid;
+   using Microsoft.SensorServices.Rfid.Management;
    using Microsoft.SensorServices.Rfid.Utilities;
 
    /// <summary>
@@ -59,7 +60,7 @@
          PhysicalDeviceProxy reader = this.connectionManager.GetReader(source);
 
          // The level check skips building the string when information logging is off.
-         if (this.logger.CurrentLevel >= LoggingLevel.INFORMATION)
+         if (this.logger.CurrentLevel >= EventLevel.Info)
             {
             this.logger.Info("Received reader layer from reader " + reader + " event - id " + args.id + " data " + args.data);
             }
