@@ -17,22 +17,22 @@ namespace IxneVik
         /// <summary>
         /// sysDescr.0, read as the printer type.
         /// </summary>
-        public const string OidSysDescr = "1.3.6.1.2.1.1.1.0";
+        private const string OidSysDescr = "1.3.6.1.2.1.1.1.0";
 
         /// <summary>
         /// sysName.0, read as the printer name.
         /// </summary>
-        public const string OidSysName = "1.3.6.1.2.1.1.5.0";
+        private const string OidSysName = "1.3.6.1.2.1.1.5.0";
 
         /// <summary>
         /// ifPhysAddress.1, read as the MAC address.
         /// </summary>
-        public const string OidIfPhysAddress = "1.3.6.1.2.1.2.2.1.6.1";
+        private const string OidIfPhysAddress = "1.3.6.1.2.1.2.2.1.6.1";
 
         /// <summary>
         /// hrPrinterStatus.1, read as the printer status.
         /// </summary>
-        public const string OidHrPrinterStatus = "1.3.6.1.2.1.25.3.5.1.1.1";
+        private const string OidHrPrinterStatus = "1.3.6.1.2.1.25.3.5.1.1.1";
 
         private const byte SnmpVersion1 = 0;
         private const byte TagInteger = 0x02;
@@ -40,10 +40,9 @@ namespace IxneVik
         private const byte TagNull = 0x05;
         private const byte TagOid = 0x06;
         private const byte TagSequence = 0x30;
-        private const byte TagIpAddress = 0x40;
         private const byte PduGetRequest = 0xA0;
         private const byte PduGetResponse = 0xA2;
-        private const byte ErrorNoSuchName = 2;
+        private const string Community = "public";
 
         /// <summary>
         /// The OIDs asked for in each request, in this order.
@@ -74,11 +73,6 @@ namespace IxneVik
         public static int SearchTimeout { get; set; } = 2000;
 
         /// <summary>
-        /// SNMP community sent with the request.
-        /// </summary>
-        public static string Community { get; set; } = "public";
-
-        /// <summary>
         /// Rows of the last Discover, each a string[8] indexed by eResultIdx. Cleared at each Discover.
         /// </summary>
         public static List<string[]> ResultList
@@ -105,14 +99,10 @@ namespace IxneVik
                 resultList.Clear();
                 lastRequestId = (byte)(lastRequestId == 255 ? 1 : lastRequestId + 1);
                 byte requestId = lastRequestId;
-
-                // OIDs still asked of each address; an address whose agent refuses one OID is asked
-                // again without it.
-                Dictionary<string, List<string>> askedOids = new Dictionary<string, List<string>>();
                 Socket socket = null;
                 try
                 {
-                    IPEndPoint target = new IPEndPoint(ResolveAddress(SearchAddress), SearchPort);
+                    IPEndPoint target = new IPEndPoint(IPAddress.Parse(SearchAddress), SearchPort);
                     socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                     socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
                     socket.Bind(new IPEndPoint(IPAddress.Any, 0));
@@ -144,7 +134,7 @@ namespace IxneVik
                             // An ICMP port unreachable from some address; keep listening.
                             continue;
                         }
-                        HandleReply(socket, (IPEndPoint)from, buffer, count, requestId, askedOids);
+                        HandleReply((IPEndPoint)from, buffer, count, requestId);
                     }
                 }
                 catch (Exception exc)
@@ -173,8 +163,7 @@ namespace IxneVik
         /// <summary>
         /// Takes the values of one reply into the row of its source address.
         /// </summary>
-        private static void HandleReply(Socket socket, IPEndPoint from, byte[] data, int count, byte requestId,
-            Dictionary<string, List<string>> askedOids)
+        private static void HandleReply(IPEndPoint from, byte[] data, int count, byte requestId)
         {
             SNMP_Struct header;
             List<SNMP_Struct> varbinds = new List<SNMP_Struct>();
@@ -199,17 +188,14 @@ namespace IxneVik
                 }
                 row[(int)eResultIdx.eIP] = ip;
                 resultList.Add(row);
-                askedOids[ip] = new List<string>(RequestedOids);
             }
 
-            bool anyValue = false;
             foreach (SNMP_Struct varbind in varbinds)
             {
                 if (varbind.Value == null)
                 {
                     continue;
                 }
-                anyValue = true;
                 switch (varbind.ObjID)
                 {
                     case OidSysName:
@@ -227,22 +213,9 @@ namespace IxneVik
                 }
             }
 
-            if (header.ErrorStatus == 0)
-            {
-                return;
-            }
-            if (logger != null)
+            if (header.ErrorStatus != 0 && logger != null)
             {
                 logger.Warning("SATOGLFinder, {0} answered with error status {1} at index {2}", ip, header.ErrorStatus, header.ErrorIdx);
-            }
-
-            // A strict v1 agent answers an unknown OID with noSuchName and no values at all: ask
-            // that address again without the refused OID.
-            List<string> oids = askedOids[ip];
-            if (!anyValue && header.ErrorStatus == ErrorNoSuchName && header.ErrorIdx >= 1 && header.ErrorIdx <= varbinds.Count
-                && oids.Remove(varbinds[header.ErrorIdx - 1].ObjID) && oids.Count > 0)
-            {
-                socket.SendTo(EncodeRequest(MakeRequest(requestId, oids.ToArray())), from);
             }
         }
 
@@ -383,8 +356,8 @@ namespace IxneVik
         }
 
         /// <summary>
-        /// Text of one varbind value: null for NULL, the MAC form for ifPhysAddress, numbers and
-        /// OIDs in decimal.
+        /// Text of one varbind value: null for NULL, the MAC form for ifPhysAddress, numbers in
+        /// decimal.
         /// </summary>
         private static string ValueText(string oid, byte tag, byte[] data, int start, int length)
         {
@@ -399,21 +372,8 @@ namespace IxneVik
                         return FormatMac(data, start, length);
                     }
                     return Encoding.UTF8.GetString(data, start, length).TrimEnd('\0');
-                case TagOid:
-                    return ReadOid(data, start, length);
-                case TagIpAddress:
-                    return length == 4 ? new IPAddress(new byte[] { data[start], data[start + 1], data[start + 2], data[start + 3] }).ToString() : "";
                 case TagInteger:
                     return ReadInteger(data, start, length, out number) ? number.ToString() : "";
-                case 0x41: // Counter
-                case 0x42: // Gauge
-                case 0x43: // TimeTicks
-                    number = 0;
-                    for (int i = 0; i < length && i < 8; i++)
-                    {
-                        number = (number << 8) | data[start + i];
-                    }
-                    return number.ToString();
                 default:
                     return "";
             }
@@ -450,26 +410,6 @@ namespace IxneVik
                 text.Append(data[start + i].ToString("X2"));
             }
             return text.ToString();
-        }
-
-        /// <summary>
-        /// Address of a dotted IPv4 string or of a host name.
-        /// </summary>
-        private static IPAddress ResolveAddress(string address)
-        {
-            IPAddress parsed;
-            if (IPAddress.TryParse(address, out parsed))
-            {
-                return parsed;
-            }
-            foreach (IPAddress candidate in Dns.GetHostAddresses(address))
-            {
-                if (candidate.AddressFamily == AddressFamily.InterNetwork)
-                {
-                    return candidate;
-                }
-            }
-            throw new ArgumentException("no IPv4 address for " + address);
         }
 
         /// <summary>
