@@ -252,7 +252,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 this.deviceCache = value;
             }
         }
-        private static List<string> PropertyGroupNames
+        internal static List<string> PropertyGroupNames
         {
             get
             {

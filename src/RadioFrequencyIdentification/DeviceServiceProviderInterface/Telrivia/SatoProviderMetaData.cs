@@ -55,7 +55,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// </summary>
         public static Collection<string> GetDevicePropertyGroupMetadata()
         {
-            return new Collection<string>(new string[] { "General", "RF", "Command", "Network" });
+            return new Collection<string>(SatoPrinterProvider.PropertyGroupNames.ToArray());
         }
     }
 }
