@@ -1,4 +1,5 @@
 using System.IO.SensorServices.Rfid.Client;
+using System.Threading;
 using Xunit;
 
 namespace Telrivia.Tests
@@ -47,6 +48,15 @@ namespace Telrivia.Tests
                 Assert.Equal("NAK response from the printer", Set(session, "RF", "Air Protocols In Use", "EPC Class 0").Details);
                 Assert.Equal("Wrong air protocol specified 'Class 9'", Set(session, "RF", "Air Protocols In Use", "Class 9").Details);
                 Assert.Equal("EPC Class 1", session.Printer.AirProtocolInUse);
+
+                session.Printer.Stop();
+                CommandError down = null;
+                for (int wait = 0; wait < 50 && down == null; wait++)
+                {
+                    Thread.Sleep(100);
+                    down = Set(session, "General", "Location", "Dock 5");
+                }
+                Assert.Equal(ErrorCode.ConnectionDown, down.ErrorCode);
             }
         }
 

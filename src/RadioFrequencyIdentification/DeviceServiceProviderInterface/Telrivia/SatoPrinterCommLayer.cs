@@ -515,7 +515,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     if (!isConnectionAlive())
                     {
                         resparam[0] = SetCommand;
-                        resparam[1] = new ConnectionDownException();
+                        resparam[1] = new CommandError(ErrorCode.ConnectionDown, "Connection down", ErrorCode.ConnectionDown.Value.ToString(), null);
                     }
                     else
                     {
