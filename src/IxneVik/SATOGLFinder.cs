@@ -29,11 +29,6 @@ namespace IxneVik
         /// </summary>
         private const string OidIfPhysAddress = "1.3.6.1.2.1.2.2.1.6.1";
 
-        /// <summary>
-        /// hrPrinterStatus.1, read as the printer status.
-        /// </summary>
-        private const string OidHrPrinterStatus = "1.3.6.1.2.1.25.3.5.1.1.1";
-
         private const byte SnmpVersion1 = 0;
         private const byte TagInteger = 0x02;
         private const byte TagOctetString = 0x04;
@@ -49,28 +44,43 @@ namespace IxneVik
         /// </summary>
         private static readonly string[] RequestedOids =
         {
-            OidSysName, OidIfPhysAddress, OidSysDescr, OidHrPrinterStatus
+            OidSysName, OidIfPhysAddress, OidSysDescr
         };
 
         private static readonly object sync = new object();
         private static readonly List<string[]> resultList = new List<string[]>();
         private static ILogger logger;
         private static byte lastRequestId;
+        private static string searchAddress = "255.255.255.255";
+        private static int searchPort = 161;
+        private static int searchTimeout = 2000;
 
         /// <summary>
         /// Address the request is sent to; the broadcast address by default.
         /// </summary>
-        public static string SearchAddress { get; set; } = "255.255.255.255";
+        public static string SearchAddress
+        {
+            get { return searchAddress; }
+            set { searchAddress = value; }
+        }
 
         /// <summary>
         /// UDP port the request is sent to; the SNMP port by default.
         /// </summary>
-        public static int SearchPort { get; set; } = 161;
+        public static int SearchPort
+        {
+            get { return searchPort; }
+            set { searchPort = value; }
+        }
 
         /// <summary>
         /// How long Discover collects replies, in milliseconds.
         /// </summary>
-        public static int SearchTimeout { get; set; } = 2000;
+        public static int SearchTimeout
+        {
+            get { return searchTimeout; }
+            set { searchTimeout = value; }
+        }
 
         /// <summary>
         /// Rows of the last Discover, each a string[8] indexed by eResultIdx. Cleared at each Discover.
@@ -81,7 +91,7 @@ namespace IxneVik
         }
 
         /// <summary>
-        /// Sets the logger used by Discover; null turns logging off.
+        /// Sets the logger used by Discover.
         /// </summary>
         public static void SetLogger(ILogger newLogger)
         {
@@ -107,10 +117,7 @@ namespace IxneVik
                     socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
                     socket.Bind(new IPEndPoint(IPAddress.Any, 0));
 
-                    if (logger != null)
-                    {
-                        logger.Verbose("SATOGLFinder, SNMP GetRequest {0} to {1}", requestId, target);
-                    }
+                    logger.Verbose("SATOGLFinder, SNMP GetRequest {0} to {1}", requestId, target);
                     socket.SendTo(EncodeRequest(MakeRequest(requestId, RequestedOids)), target);
 
                     byte[] buffer = new byte[65536];
@@ -129,8 +136,12 @@ namespace IxneVik
                         {
                             count = socket.ReceiveFrom(buffer, ref from);
                         }
-                        catch (SocketException exc) when (exc.SocketErrorCode == SocketError.ConnectionReset)
+                        catch (SocketException exc)
                         {
+                            if (exc.SocketErrorCode != SocketError.ConnectionReset)
+                            {
+                                throw;
+                            }
                             // An ICMP port unreachable from some address; keep listening.
                             continue;
                         }
@@ -139,10 +150,7 @@ namespace IxneVik
                 }
                 catch (Exception exc)
                 {
-                    if (logger != null)
-                    {
-                        logger.Error("SATOGLFinder, discovery failed: {0}", exc.Message);
-                    }
+                    logger.Error("SATOGLFinder, discovery failed: {0}", exc.Message);
                 }
                 finally
                 {
@@ -152,10 +160,7 @@ namespace IxneVik
                     }
                 }
 
-                if (logger != null)
-                {
-                    logger.Verbose("SATOGLFinder, {0} printer(s) answered", resultList.Count);
-                }
+                logger.Verbose("SATOGLFinder, {0} printer(s) answered", resultList.Count);
                 return resultList.Count;
             }
         }
@@ -170,15 +175,20 @@ namespace IxneVik
             if (!ParseMessage(data, count, out header, varbinds)
                 || header.PDUtype != PduGetResponse || header.RequestId != requestId)
             {
-                if (logger != null)
-                {
-                    logger.Verbose("SATOGLFinder, ignored a datagram from {0}", from);
-                }
+                logger.Verbose("SATOGLFinder, ignored a datagram from {0}", from);
                 return;
             }
 
             string ip = from.Address.ToString();
-            string[] row = resultList.Find(r => r[(int)eResultIdx.eIP] == ip);
+            string[] row = null;
+            foreach (string[] result in resultList)
+            {
+                if (result[(int)eResultIdx.eIP] == ip)
+                {
+                    row = result;
+                    break;
+                }
+            }
             if (row == null)
             {
                 row = new string[8];
@@ -207,13 +217,10 @@ namespace IxneVik
                     case OidSysDescr:
                         row[(int)eResultIdx.eType] = varbind.Value;
                         break;
-                    case OidHrPrinterStatus:
-                        row[(int)eResultIdx.eStatus] = PrinterStatusText(varbind.Value);
-                        break;
                 }
             }
 
-            if (header.ErrorStatus != 0 && logger != null)
+            if (header.ErrorStatus != 0)
             {
                 logger.Warning("SATOGLFinder, {0} answered with error status {1} at index {2}", ip, header.ErrorStatus, header.ErrorIdx);
             }
@@ -261,7 +268,7 @@ namespace IxneVik
 
             List<byte> message = new List<byte>();
             WriteTlv(message, TagInteger, EncodeInteger(first.Version));
-            WriteTlv(message, TagOctetString, new List<byte>(Encoding.ASCII.GetBytes(first.Community ?? "")));
+            WriteTlv(message, TagOctetString, new List<byte>(Encoding.ASCII.GetBytes(first.Community)));
             WriteTlv(message, first.PDUtype, pdu);
 
             List<byte> output = new List<byte>();
@@ -380,22 +387,6 @@ namespace IxneVik
         }
 
         /// <summary>
-        /// Name of an hrPrinterStatus value.
-        /// </summary>
-        private static string PrinterStatusText(string value)
-        {
-            switch (value)
-            {
-                case "1": return "other";
-                case "2": return "unknown";
-                case "3": return "idle";
-                case "4": return "printing";
-                case "5": return "warmup";
-                default: return value;
-            }
-        }
-
-        /// <summary>
         /// Bytes as upper-case hex pairs joined by ':'.
         /// </summary>
         private static string FormatMac(byte[] data, int start, int length)
@@ -413,27 +404,12 @@ namespace IxneVik
         }
 
         /// <summary>
-        /// Appends tag, BER length and content.
+        /// Appends tag, length and content; a request's parts are all shorter than 128 bytes.
         /// </summary>
         private static void WriteTlv(List<byte> output, byte tag, List<byte> content)
         {
             output.Add(tag);
-            int length = content.Count;
-            if (length < 0x80)
-            {
-                output.Add((byte)length);
-            }
-            else if (length <= 0xFF)
-            {
-                output.Add(0x81);
-                output.Add((byte)length);
-            }
-            else
-            {
-                output.Add(0x82);
-                output.Add((byte)(length >> 8));
-                output.Add((byte)length);
-            }
+            output.Add((byte)content.Count);
             output.AddRange(content);
         }
 

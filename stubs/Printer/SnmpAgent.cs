@@ -10,15 +10,14 @@ namespace PrinterStandIn
 {
     /// <summary>
     /// Answers SNMP v1 GetRequests with community "public" on 127.0.0.1 over UDP. Knows sysDescr.0
-    /// (the printer type), sysName.0, ifPhysAddress.1 (the MAC bytes) and hrPrinterStatus.1 (idle);
-    /// any other OID gets noSuchName.
+    /// (the printer type), sysName.0 and ifPhysAddress.1 (the MAC bytes); any other
+    /// OID gets noSuchName.
     /// </summary>
     public class SnmpAgent : IDisposable
     {
         private const string OidSysDescr = "1.3.6.1.2.1.1.1.0";
         private const string OidSysName = "1.3.6.1.2.1.1.5.0";
         private const string OidIfPhysAddress = "1.3.6.1.2.1.2.2.1.6.1";
-        private const string OidHrPrinterStatus = "1.3.6.1.2.1.25.3.5.1.1.1";
 
         private readonly UdpClient udp;
         private readonly Func<string> name;
@@ -198,8 +197,6 @@ namespace PrinterStandIn
                         }
                     }
                     return Tlv(0x04, mac.ToArray());
-                case OidHrPrinterStatus:
-                    return Integer(3);
                 default:
                     return null;
             }
