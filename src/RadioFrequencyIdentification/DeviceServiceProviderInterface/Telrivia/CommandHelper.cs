@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.IO.SensorServices.Rfid.Client;
@@ -27,17 +26,15 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         }
 
         /// <summary>
-        /// Returns the parameters keyed by upper-cased name, with string values. A null bag is
-        /// treated as empty.
+        /// Returns the parameters keyed by upper-cased name, with string values.
         /// </summary>
         public Hashtable DecodeCustomCommandParams(VendorSpecificInformation p)
         {
             Hashtable table = new Hashtable();
-            if (p == null) return table;
             foreach (KeyValuePair<string, object> entry in p)
             {
                 // ToUpper() matches the look-up done by CommandVerifier.IsOptionalParameter.
-                table[entry.Key.ToUpper()] = Convert.ToString(entry.Value, CultureInfo.InvariantCulture);
+                table[entry.Key.ToUpper()] = Convert.ToString(entry.Value);
             }
             return table;
         }
@@ -51,18 +48,26 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             {
                 foreach (KeyValuePair<string, object> entry in p)
                 {
-                    return Convert.ToString(entry.Value, CultureInfo.InvariantCulture);
+                    return Convert.ToString(entry.Value);
                 }
             }
             return "";
         }
 
         /// <summary>
-        /// Value of the named parameter, looked up case-insensitively. An absent or empty value
-        /// gives defaultValue, so an optional parameter without a default comes back null and is
-        /// left out of the SBPL.
+        /// Value of the named parameter, or null when it is absent or empty, so an optional
+        /// parameter without a default is left out of the SBPL.
         /// </summary>
-        private static string Param(VendorSpecificInformation p, string name, string defaultValue = null)
+        private static string Param(VendorSpecificInformation p, string name)
+        {
+            return Param(p, name, null);
+        }
+
+        /// <summary>
+        /// Value of the named parameter, looked up case-insensitively. An absent or empty value
+        /// gives defaultValue.
+        /// </summary>
+        private static string Param(VendorSpecificInformation p, string name, string defaultValue)
         {
             if (p != null)
             {
@@ -70,7 +75,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 {
                     if (string.Equals(entry.Key, name, StringComparison.OrdinalIgnoreCase))
                     {
-                        string value = Convert.ToString(entry.Value, CultureInfo.InvariantCulture);
+                        string value = Convert.ToString(entry.Value);
                         return value.Length == 0 ? defaultValue : value;
                     }
                 }
@@ -99,9 +104,9 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         private static string Num(string value, int width)
         {
             long number;
-            if (value != null && long.TryParse(value.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out number))
+            if (value != null && long.TryParse(value.Trim(), out number) && number >= 0)
             {
-                return number.ToString(CultureInfo.InvariantCulture).PadLeft(width, '0');
+                return number.ToString().PadLeft(width, '0');
             }
             return value;
         }
@@ -109,7 +114,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// <summary>
         /// Appends ESC, the command code and its arguments.
         /// </summary>
-        private static StringBuilder Esc(StringBuilder sb, string code, string args = "")
+        private static StringBuilder Esc(StringBuilder sb, string code, string args)
         {
             return sb.Append(CommandConstants.ESC).Append(code).Append(args);
         }
@@ -177,7 +182,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         private static string Font(string fontType, string smoothing)
         {
             bool smoothed = fontType == "XB" || fontType == "XL" || fontType == "WB" || fontType == "WL";
-            return smoothed ? fontType + (smoothing ?? "0") : fontType;
+            return smoothed ? fontType + (smoothing != null ? smoothing : "0") : fontType;
         }
 
         /// <summary>
@@ -201,7 +206,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// </summary>
         public string DeriveGetModuleStatusCommand()
         {
-            return Job(Esc(new StringBuilder(), CommandConstants.SLASH_S));
+            return Job(Esc(new StringBuilder(), CommandConstants.SLASH_S, ""));
         }
 
         /// <summary>
@@ -316,8 +321,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             if (explain != null)
             {
                 // Plain choice: the words start at the barcode's X, on the line under the bars.
-                long below = long.Parse(Required(p, "Pos-Y"), CultureInfo.InvariantCulture) + long.Parse(Required(p, "BarHeight"), CultureInfo.InvariantCulture);
-                Esc(sb, "V", Num(below.ToString(CultureInfo.InvariantCulture), 4));
+                long below = long.Parse(Required(p, "Pos-Y")) + long.Parse(Required(p, "BarHeight"));
+                Esc(sb, "V", Num(below.ToString(), 4));
                 Esc(sb, "H", Num(Required(p, "Pos-X"), 4));
                 Esc(sb, Font(Param(p, "ExplainWordFontType", "XU"), null), explain);
             }
@@ -345,7 +350,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             AppendPosition(sb, p);
             AppendSequence(sb, p);
             string data = Required(p, "PrintData");
-            Esc(sb, "BC", BarSize(p) + Num(data.Length.ToString(CultureInfo.InvariantCulture), 2) + data);
+            Esc(sb, "BC", BarSize(p) + Num(data.Length.ToString(), 2) + data);
             return sb.ToString();
         }
 
@@ -403,7 +408,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 {
                     parity ^= b;
                 }
-                args += "0101" + parity.ToString("X2", CultureInfo.InvariantCulture) + ",";
+                args += "0101" + parity.ToString("X2") + ",";
             }
             Esc(sb, "BQ", args + data);
             return sb.ToString();
@@ -435,7 +440,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             string codeType = Param(p, "PDFCodeType");
             Esc(sb, "BK", Num(Required(p, "MinModuleWidthDimension"), 2) + Num(Required(p, "MinModuleVerticalDimension"), 2)
                 + Required(p, "SecurityLevel") + Num(Required(p, "DataCodeWordNoPerLine"), 2)
-                + Num(Required(p, "LineNoPerSymbol"), 2) + Num(data.Length.ToString(CultureInfo.InvariantCulture), 4)
+                + Num(Required(p, "LineNoPerSymbol"), 2) + Num(data.Length.ToString(), 4)
                 + data + (codeType != null ? "," + codeType : ""));
             return sb.ToString();
         }
@@ -476,7 +481,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         public string DerivePrintMemCardStautsCommand(VendorSpecificInformation p)
         {
             StringBuilder sb = Esc(new StringBuilder(), CommandConstants.CC, Required(p, "CardSlot"));
-            return Job(Esc(sb, "BJS"));
+            return Job(Esc(sb, "BJS", ""));
         }
 
         /// <summary>
@@ -525,7 +530,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 string value = Param(p, "Field" + field + "Value");
                 if (value != null)
                 {
-                    Esc(sb, CommandConstants.SLASH_D, "," + Num(field.ToString(CultureInfo.InvariantCulture), 2) + "," + value);
+                    Esc(sb, CommandConstants.SLASH_D, "," + Num(field.ToString(), 2) + "," + value);
                 }
             }
             return Job(Esc(sb, "Q", "1"));
@@ -561,7 +566,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         {
             StringBuilder sb = new StringBuilder();
             AppendPosition(sb, p);
-            Esc(sb, Font(Required(p, "FontType"), null));
+            Esc(sb, Font(Required(p, "FontType"), null), "");
             return Esc(sb, "WA", Required(p, "PrintContent")).ToString();
         }
 
@@ -652,7 +657,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         {
             if (!condition)
             {
-                if (logger != null) logger.Info("Gen2 tag command rejected: {0}", message);
+                logger.Info("Gen2 tag command rejected: {0}", message);
                 throw new Exception(message);
             }
         }
