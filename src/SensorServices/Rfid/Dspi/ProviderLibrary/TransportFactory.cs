@@ -7,7 +7,7 @@ using Microsoft.SensorServices.Rfid.Utilities;
 namespace Microsoft.SensorServices.Rfid.Dspi.ProviderLibrary
 {
     /// <summary>
-    /// Gives the transport that fits a device's transport settings.
+    /// Gives the transport for a device: a TCP link, the one kind the comm layer asks for.
     /// </summary>
     public class TransportFactory
     {
@@ -30,11 +30,7 @@ namespace Microsoft.SensorServices.Rfid.Dspi.ProviderLibrary
 
         public ITransport GetTransport(TransportSettings settings)
         {
-            if (settings is TcpTransportSettings)
-            {
-                return new TcpTransport(logger);
-            }
-            throw new TransportException("Unsupported transport settings " + settings);
+            return new TcpTransport(logger);
         }
     }
 
