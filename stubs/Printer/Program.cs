@@ -20,13 +20,10 @@ namespace PrinterStandIn
                 {
                     case "--port": printer.Port = int.Parse(value); i++; break;
                     case "--nx": printer.IsNX = true; break;
-                    case "--name": printer.Name = value; i++; break;
                     case "--mac": printer.MacAddress = value; i++; break;
-                    case "--type": printer.PrinterType = value; i++; break;
-                    case "--firmware": printer.Firmware = value; i++; break;
                     case "--snmp-port": printer.SnmpPort = int.Parse(value); i++; break;
                     default:
-                        Console.Error.WriteLine("usage: PrinterStandIn.exe [--port N] [--nx] [--name S] [--mac S] [--type S] [--firmware S] [--snmp-port N]");
+                        Console.Error.WriteLine("usage: PrinterStandIn.exe [--port N] [--nx] [--mac S] [--snmp-port N]");
                         return 2;
                 }
             }
