@@ -142,7 +142,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             }
             catch (Exception e)
             {
-                // The stack trace is only logged at Extra level or higher.
+                // The stack trace is only logged at Verbose level.
                 if (baseLogger != null && baseLogger.CurrentLevel >= EventLevel.Verbose)
                 {
                     baseLogger.Info(e.StackTrace);
