@@ -53,6 +53,8 @@ namespace Telrivia.Tests
                 File.Delete(Path.Combine(folder, "GL4_2.RPU"));
                 Assert.EndsWith("*2.RPU'", session.Send(new UpgradeFirmwareCommand(folder)).Details);
                 Assert.Equal("", session.Printer.FirmwareReceived);
+                session.Device.Reboot();
+                Assert.Equal(1, session.Printer.Reboots);
             }
         }
     }

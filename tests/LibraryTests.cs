@@ -83,7 +83,8 @@ namespace Telrivia.Tests
                 connections.SetupConnection(session.Device, layer, null);
                 ResponseManager responses = new ResponseManager(10);
                 List<ResponseEventArgs> answered = new List<ResponseEventArgs>();
-                responses.ResponseEvent += (sender, e) => { Assert.Same(session.Device, sender); lock (answered) { answered.Add(e); } };
+                List<object> senders = new List<object>();
+                responses.ResponseEvent += (sender, e) => { lock (answered) { senders.Add(sender); answered.Add(e); } };
                 Command2SynchronousCallsConverter converter = new Command2SynchronousCallsConverter(connections, responses, 500, 10, typeof(TagsFunction).Assembly);
 
                 Command[] commands = { new GetTagsCommand(), new WriteIdCommand(), new KillCommand(), new LockTagCommand() };
@@ -99,6 +100,7 @@ namespace Telrivia.Tests
                 responses.Dispose();
 
                 Assert.Equal(commands, answered.ConvertAll(e => e.Command));
+                Assert.All(senders, sender => Assert.Same(session.Device, sender));
                 Assert.Null(answered[0].CommandError);
                 Assert.Same(layer, TagsFunction.LastReader);
                 Assert.Equal("no id", answered[1].CommandError.Details);

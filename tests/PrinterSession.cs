@@ -71,14 +71,22 @@ namespace Telrivia.Tests
             return command;
         }
 
-        public string Vendor(string name, string reply, params string[] parameters)
+        /// <summary>
+        /// A vendor defined command with the given name, value pairs.
+        /// </summary>
+        public static VendorDefinedCommand VendorCommand(string name, params string[] parameters)
         {
             VendorSpecificInformation values = new VendorSpecificInformation();
             for (int i = 0; i < parameters.Length; i += 2)
             {
                 values.Add(parameters[i], parameters[i + 1]);
             }
-            VendorDefinedCommand command = Reply(new VendorDefinedCommand(name, values));
+            return new VendorDefinedCommand(name, values);
+        }
+
+        public string Vendor(string name, string reply, params string[] parameters)
+        {
+            VendorDefinedCommand command = Reply(VendorCommand(name, parameters));
             object value;
             return reply != null && command.Response.VendorDefinedReplies.TryGetValue(reply, out value) ? (string)value : null;
         }

@@ -42,12 +42,13 @@ namespace Telrivia.Tests
 
                 session.Printer.Status = 'b';
                 Assert.Equal("62-Head open", session.Vendor("GET_PRINTER_STATUS", "PRINTER_STATUS"));
-                Assert.Equal("RFIDFW V2.01.0", session.Vendor("GET_MODULE_STATUS", "RFID_MODULE_FW_VERSION"));
-                Assert.Equal("SN0000000000001234", session.Vendor("GET_MODULE_STATUS", "RFID_MODULE_SW_SERIAL_NO"));
-                Assert.Equal("FPGA01", session.Vendor("GET_MODULE_STATUS", "RFID_MODULE_FPGA_VERSION"));
-                Assert.Equal("DSP01", session.Vendor("GET_MODULE_STATUS", "RFID_MODULE_DSP_VERSION"));
-                Assert.Equal("170.0", session.Vendor("GET_MODULE_STATUS", "RFID_MODULE_OUTPUT_POWER"));
-                Assert.Equal("003", session.Vendor("GET_MODULE_STATUS", "RFID_MODULE_INTERNAL_RETRY"));
+                VendorSpecificInformation module = session.Reply(PrinterSession.VendorCommand("GET_MODULE_STATUS")).Response.VendorDefinedReplies;
+                Assert.Equal("RFIDFW V2.01.0", module["RFID_MODULE_FW_VERSION"]);
+                Assert.Equal("SN0000000000001234", module["RFID_MODULE_SW_SERIAL_NO"]);
+                Assert.Equal("FPGA01", module["RFID_MODULE_FPGA_VERSION"]);
+                Assert.Equal("DSP01", module["RFID_MODULE_DSP_VERSION"]);
+                Assert.Equal("170.0", module["RFID_MODULE_OUTPUT_POWER"]);
+                Assert.Equal("003", module["RFID_MODULE_INTERNAL_RETRY"]);
                 session.Vendor("SET_SWITCH_MODE_DELAY", null, "Delay", "500");
                 session.Vendor("SET_XML_PRINTER", null, "XmlSupported", "0");
             }
@@ -69,14 +70,22 @@ namespace Telrivia.Tests
         {
             using (PrinterSession session = new PrinterSession())
             {
-                VendorSpecificInformation values = new VendorSpecificInformation();
-                for (int i = 0; i < parameters.Length; i += 2)
-                {
-                    values.Add(parameters[i], parameters[i + 1]);
-                }
-                CommandError error = session.Send(new VendorDefinedCommand(name, values));
+                CommandError error = session.Send(PrinterSession.VendorCommand(name, parameters));
                 Assert.Equal(message, error.Details);
                 Assert.Equal(1073741825, error.ErrorCode.Value);
+            }
+        }
+
+        [Fact]
+        public void Gen2TagDataThatDoesNotFitItsTypeIsRefused()
+        {
+            using (PrinterSession session = new PrinterSession())
+            {
+                CommandError error = session.Send(PrinterSession.VendorCommand("ADD_GEN2_RFID_TAG", "EPCType", "z", "EPCData", "12",
+                    "SequentialNo", "1", "PrintNoIdenticalInfo", "1", "IncDecSign", "+", "IncDecValue", "1"));
+                Assert.Equal("EPCData must be 16 or 24 hexadecimal digits when EPCType = z", error.Details);
+                Assert.Equal(1073741826, error.ErrorCode.Value);
+                Assert.Equal("", session.Vendor("GET_CMD_BUFF", "COMMAND_BUFFER"));
             }
         }
     }
