@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO.SensorServices.Rfid.Client;
 using System.Text;
 using System.Threading;
@@ -71,6 +72,27 @@ namespace Telrivia.Tests
         }
     }
 
+    /// <summary>
+    /// A device whose connection check fails.
+    /// </summary>
+    public class BrokenDevice : PhysicalDeviceProxy
+    {
+        public override event EventHandler<ResponseEventArgs> CmdResponseEvent { add { } remove { } }
+        public override event EventHandler<NotificationEventArgs> DeviceNotificationEvent { add { } remove { } }
+        public override DeviceInformation DeviceInformation { get { throw new NotSupportedException(); } }
+        public override bool IsConnectionAlive() { throw new InvalidOperationException("connection check failed"); }
+        public override void SetupConnection(AuthenticationInformation authenticationInfo) { throw new NotSupportedException(); }
+        public override void Close() { throw new NotSupportedException(); }
+        public override void SendMessage(Command command) { throw new NotSupportedException(); }
+        public override void SendMessage(string sourceName, Command command) { throw new NotSupportedException(); }
+        public override Collection<string> GetPropertyGroupNames() { throw new NotSupportedException(); }
+        public override Dictionary<PropertyKey, RfidDevicePropertyMetadata> GetPropertyMetadata(string propertyGroupName) { throw new NotSupportedException(); }
+        public override Collection<DeviceCapability> GetDeviceCapabilities() { throw new NotSupportedException(); }
+        public override Dictionary<string, PropertyProfile> GetSources() { throw new NotSupportedException(); }
+        public override FirmwareComparisonInformation CheckFirmwareCompatibility(string firmwareLocation) { throw new NotSupportedException(); }
+        public override void Reboot() { throw new NotSupportedException(); }
+    }
+
     public class LibraryTests
     {
         [Fact]
@@ -87,6 +109,8 @@ namespace Telrivia.Tests
                 responses.ResponseEvent += (sender, e) => { lock (answered) { senders.Add(sender); answered.Add(e); } };
                 Command2SynchronousCallsConverter converter = new Command2SynchronousCallsConverter(connections, responses, 500, 10, typeof(TagsFunction).Assembly);
 
+                // A command whose connection check fails is dropped; the worker goes on with the rest.
+                converter.convert(new BrokenDevice(), new GetTagsCommand());
                 Command[] commands = { new GetTagsCommand(), new WriteIdCommand(), new KillCommand(), new LockTagCommand() };
                 foreach (Command command in commands)
                 {

@@ -127,8 +127,11 @@ namespace Microsoft.SensorServices.Rfid.Dspi.ProviderLibrary
                     else
                     {
                         logger.Error("Message " + command + " from reader " + reader.DeviceInformation.DeviceId + "  is unsupported");
-                        responseManager.AddResponse(reader, command.Id, command, new CommandError(ErrorCode.FunctionUnsupported, null, ErrorCode.FunctionUnsupported.Value.ToString()));
-    
+                        lock (this)
+                        {
+                            responseManager.AddResponse(reader, command.Id, command, new CommandError(ErrorCode.FunctionUnsupported, null, ErrorCode.FunctionUnsupported.Value.ToString()));
+                            responseAdded = true;
+                        }
                     }
                 }
                 catch (CommandProcessingException cpe)
@@ -162,15 +165,16 @@ namespace Microsoft.SensorServices.Rfid.Dspi.ProviderLibrary
             }
             catch (Exception e)
             {
+                // Logged, not rethrown: an exception left unhandled on this thread would end the
+                // whole process.
                 logger.Fatal("Internal server Error " + e);
-                throw;
             }
         }
         private void processMessages()
         {
-            try
+            while (shouldRun)
             {
-                while (shouldRun)
+                try
                 {
                     // Count is read without the lock; only this thread dequeues, so the queue
                     // cannot be empty by the time Dequeue runs.
@@ -229,15 +233,16 @@ namespace Microsoft.SensorServices.Rfid.Dspi.ProviderLibrary
                             }
                         }
                     }
-
-                    // Commands are taken at most one per period, so a queue of 10 with a 100 ms
-                    // period needs at least a second even when handlers return at once.
-                    Thread.Sleep(requestThreadPeriod);
                 }
-            }
-            catch (Exception e)
-            {
-                logger.Error("command processor exception {0}", e);
+                catch (Exception e)
+                {
+                    // The failed command is dropped; the worker goes on with the next one.
+                    logger.Error("command processor exception {0}", e);
+                }
+
+                // Commands are taken at most one per period, so a queue of 10 with a 100 ms
+                // period needs at least a second even when handlers return at once.
+                Thread.Sleep(requestThreadPeriod);
             }
         }
 
