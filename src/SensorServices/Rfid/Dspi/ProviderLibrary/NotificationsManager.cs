@@ -37,7 +37,14 @@
         {
             // Registering the same reader twice adds the handler twice, and each event is then
             // raised twice.
-            this.connectionManager.GetReaderlayer(reader).ResponseHandler += this.eventHandler;
+            IReaderLayer readerLayer = this.connectionManager.GetReaderlayer(reader);
+
+            if (readerLayer == null)
+            {
+                // As in UnregisterForEvents, a reader with no reader layer has a dropped connection.
+                throw ConnectionManager.connectionDownException;
+            }
+            readerLayer.ResponseHandler += this.eventHandler;
         }
 
         public void UnregisterForEvents(PhysicalDeviceProxy reader)
