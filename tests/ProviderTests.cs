@@ -73,7 +73,9 @@ namespace Telrivia.Tests
                     new List<PropertyKey>(device.GetPropertyMetadata("RF").Keys).ConvertAll(key => key.PropertyName));
                 Assert.Equal(11, device.GetPropertyMetadata(null).Count);
                 Assert.Equal(9100, device.GetPropertyMetadata("Network")[new PropertyKey("Network", "Command Port")].DefaultValue);
-                Assert.Throws<RfidProviderException>(() => device.GetPropertyMetadata("Tag Read"));
+                Assert.All(device.GetPropertyGroupNames(), group => Assert.NotNull(device.GetPropertyMetadata(group)));
+                Assert.Empty(device.GetPropertyMetadata("Tag Read"));
+                Assert.Throws<RfidProviderException>(() => device.GetPropertyMetadata("Colour"));
                 Assert.Contains(DeviceCapability.PrintTag, device.GetDeviceCapabilities());
                 Assert.Empty(device.GetSources());
                 Assert.Equal(FirmwareComparisonInformation.NewerVersion, device.CheckFirmwareCompatibility("/tmp"));

@@ -331,9 +331,6 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             }
             else
             {
-                // Names listed by GetPropertyGroupNames but never filled in
-                // InitRfidEntityMetadata, such as "Source" or "Tag Read", also end up here and
-                // throw.
                 if (!propertyMetaDatas.ContainsKey(propertyGroupName))
                 {
                     throw new RfidProviderException("Unknown Property Group Name", "1000", null);
@@ -347,7 +344,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
         public override Collection<string> GetPropertyGroupNames()
         {
-            logger.Info("GetPropertyGroupNames called on Device {0}", myCommLayer.Name);
+            logger.Info("GetPropertyGroupNames called on Device {0}", this.deviceInfo.DeviceId);
             List<string> propertyGroupNames;
             propertyGroupNames = new List<string>();
             propertyGroupNames.Add("General");
@@ -476,9 +473,10 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         #region CommLayerEntityMetadata
 
         /// <summary>
-        /// Builds the metadata for the General, RF, Command and Network groups. Every key's group
-        /// name must match the group it is added under, because the merged view in
-        /// GetPropertyMetadata relies on keys being unique.
+        /// Builds the metadata for the General, RF, Command and Network groups, and the empty
+        /// Source, Tag Read and Notification groups. Every key's group name must match the group
+        /// it is added under, because the merged view in GetPropertyMetadata relies on keys being
+        /// unique.
         /// </summary>
         internal void InitRfidEntityMetadata()
         {
@@ -568,12 +566,16 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             logger.Info("InitRfidEntityMetadata, CommandPort");
             propertyKey = new PropertyKey("Network", "Command Port");
-            // The default port is 9100 and the allowed range is 1000 to 99999, which goes above
-            // the highest valid TCP port of 65535.
-            rfidDevicedataType = new RfidDevicePropertyMetadata(typeof(int), /*possible values*/"Port # for TCP connection type", PropertyTargets.ProvidersAll, 9100, false, false, false, true, 1000, 99999);
+            // The default port is 9100 and the allowed range is 1000 to 65535, the highest valid
+            // TCP port.
+            rfidDevicedataType = new RfidDevicePropertyMetadata(typeof(int), /*possible values*/"Port # for TCP connection type", PropertyTargets.ProvidersAll, 9100, false, false, false, true, 1000, 65535);
             propertyMetaData.Add(propertyKey, rfidDevicedataType);
 
             propertyMetaDatas.Add("Network", propertyMetaData);
+
+            propertyMetaDatas.Add("Source", new Dictionary<PropertyKey, RfidDevicePropertyMetadata>());
+            propertyMetaDatas.Add("Tag Read", new Dictionary<PropertyKey, RfidDevicePropertyMetadata>());
+            propertyMetaDatas.Add("Notification", new Dictionary<PropertyKey, RfidDevicePropertyMetadata>());
         }
         #endregion
 
