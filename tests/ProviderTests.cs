@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO.SensorServices.Rfid.Client;
+using System.Threading;
 using Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.Telrivia;
 using Microsoft.SensorServices.Rfid.Dspi;
 using Xunit;
@@ -41,11 +42,20 @@ namespace Telrivia.Tests
                 session.Device.SetupConnection(new AuthenticationInformation());
                 Assert.True(session.Device.IsConnectionAlive());
                 Assert.Contains("\x01SB\x12PC", session.Printer.Requests);
+                // Set up again while connected: the first link is closed, not left open beside the new one.
+                session.Device.SetupConnection(new AuthenticationInformation());
 
                 session.Device.Close();
+                Assert.True(SpinWait.SpinUntil(() => session.Printer.ConnectionCount == 0, 2000));
                 Assert.False(session.Device.IsConnectionAlive());
                 Assert.Throws<ConnectionDownException>(() => session.Device.SendMessage(new GetCurrentPropertyProfileCommand()));
                 Assert.Throws<ConnectionDownException>(() => session.Device.Close());
+
+                // A link found down is still released by Close.
+                session.Device.SetupConnection(new AuthenticationInformation());
+                session.Printer.Stop();
+                Assert.True(SpinWait.SpinUntil(() => !session.Device.IsConnectionAlive(), 2000));
+                session.Device.Close();
             }
         }
 

@@ -125,6 +125,9 @@ namespace PrinterStandIn
         /// <summary>Number of reboot requests answered.</summary>
         public int Reboots { get { return Volatile.Read(ref reboots); } }
 
+        /// <summary>Number of client connections still open.</summary>
+        public int ConnectionCount { get { lock (sync) { return connections.Count; } } }
+
         /// <summary>All firmware content received in download mode.</summary>
         public string FirmwareReceived { get { lock (sync) { return firmwareReceived.ToString(); } } }
 

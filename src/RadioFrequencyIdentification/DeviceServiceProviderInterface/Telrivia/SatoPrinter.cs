@@ -369,28 +369,43 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             {
                 logger.Info("Opening printer connection - " + deviceInfo.DeviceId);
             }
+            // A connection set up before, also one whose link went down, is closed first so that
+            // its comm layer is not left open.
+            if (this.HasConnection)
+            {
+                this.Close();
+            }
             // A new comm layer is built on every call; the printer is marked connected only after
             // the connection is registered with the shared connection manager, capabilities,
             // default profile and metadata are loaded and notifications are registered, so a
-            // failure in any step leaves the device reported as disconnected.
+            // failure in any step leaves the device reported as disconnected, its connection
+            // closed.
             myCommLayer = new SatoPrinterCommLayer(this, deviceInfo.ConnectionInformation.TransportSettings, authenticationInfo, logger);
 
             SatoPrinterProvider.connectionManager.SetupConnection(this, myCommLayer, deviceInfo.ConnectionInformation.TransportSettings);
 
-            // The device id is replaced by the one the comm layer reports, but deviceInfo keeps
-            // the id derived from the host's MAC address in the constructor, so log lines and
-            // DeviceInformation still show that earlier id.
-            deviceId = myCommLayer.DeviceId;
+            try
+            {
+                // The device id is replaced by the one the comm layer reports, but deviceInfo
+                // keeps the id derived from the host's MAC address in the constructor, so log
+                // lines and DeviceInformation still show that earlier id.
+                deviceId = myCommLayer.DeviceId;
 
-            deviceCapabilityList = myCommLayer.GetDeviceCapabilities();
-            defaultPropertyProfile = myCommLayer.GetDefaultPropertyProfile();
-            sourceNames = new Dictionary<string, SourceType>();
+                deviceCapabilityList = myCommLayer.GetDeviceCapabilities();
+                defaultPropertyProfile = myCommLayer.GetDefaultPropertyProfile();
+                sourceNames = new Dictionary<string, SourceType>();
 
-            // Metadata is rebuilt on each connection; GetPropertyMetadata depends on it, so
-            // calling that before SetupConnection fails on a null dictionary.
-            InitRfidEntityMetadata();
+                // Metadata is rebuilt on each connection; GetPropertyMetadata depends on it, so
+                // calling that before SetupConnection fails on a null dictionary.
+                InitRfidEntityMetadata();
 
-            SatoPrinterProvider.notificationsManager.RegisterForEvents(this);
+                SatoPrinterProvider.notificationsManager.RegisterForEvents(this);
+            }
+            catch
+            {
+                this.Close();
+                throw;
+            }
 
             connected = true;
 
@@ -403,10 +418,11 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             {
                 logger.Info("Closing Device connection - " + deviceInfo.DeviceId);
             }
-            // Closing a printer that is not connected throws rather than doing nothing; Dispose
-            // checks the flag first for this reason. Notifications are unregistered before the
-            // connection is closed so none arrive for a closing device.
-            if (this.connected)
+            // Closing a printer with no connection set up throws rather than doing nothing;
+            // Dispose checks first for this reason. A connection whose link went down is still
+            // released. Notifications are unregistered before the connection is closed so none
+            // arrive for a closing device.
+            if (this.HasConnection)
             {
                 SatoPrinterProvider.notificationsManager.UnregisterForEvents(this);
 
@@ -429,7 +445,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         public override bool IsConnectionAlive()
         {
             // This probe also updates the connected flag, so a dead link makes later SendMessage
-            // and Close calls throw.
+            // calls throw; Close still releases the connection.
             connected = SatoPrinterProvider.connectionManager.IsConnectionAlive(this);
             logger.Verbose("IsConnectionAlive called for device {0} returning {1}", this.deviceInfo.DeviceId, this.connected);
             return connected;
@@ -608,6 +624,14 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             }
         }
 
+        /// <summary>
+        /// True from SetupConnection to Close, also after the link went down.
+        /// </summary>
+        private bool HasConnection
+        {
+            get { return SatoPrinterProvider.connectionManager.GetReaderlayer(this) != null; }
+        }
+
         private PropertyProfile DefaultPropertyProfile
         {
             get { return this.defaultPropertyProfile; }
@@ -673,12 +697,12 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         #region IDisposable Members
 
         /// <summary>
-        /// Close throws when the printer is not connected, so the flag is checked first to let
+        /// Close throws when the printer has no connection set up, so that is checked first to let
         /// Dispose be called on an unconnected or already closed printer.
         /// </summary>
         public void Dispose()
         {
-            if (this.connected)
+            if (this.HasConnection)
             {
                 this.Close();
             }
