@@ -53,6 +53,13 @@ namespace Telrivia.Tests
                 provider.TriggerDiscovery();
                 Assert.Equal(3, found.Count);
                 Assert.Equal(3, WaitForPrinters(4, 2000));
+
+                // A scan still running when StopDiscovery is called ends before it returns: no printer is reported after it.
+                IxneVik.SATOGLFinder.SearchTimeout = 4000;
+                provider.StartDiscovery();
+                Thread.Sleep(500);
+                provider.StopDiscovery();
+                Assert.Equal(4, found.Count);
                 provider.Shutdown();
             }
         }

@@ -20,6 +20,21 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
       public PrinterInfo()
       {
       }
+
+      /// <summary>
+      /// The same printer has the same MAC and IP address, so a printer found again is the same
+      /// key in the discoverer's table.
+      /// </summary>
+      public override bool Equals(object obj)
+      {
+         PrinterInfo other = obj as PrinterInfo;
+         return other != null && other.macAddress == macAddress && other.ipAddress.ToString() == ipAddress.ToString();
+      }
+
+      public override int GetHashCode()
+      {
+         return (macAddress + "|" + ipAddress.ToString()).GetHashCode();
+      }
    }
 
    internal class SatoPrinterDiscoverer : IDisposable
@@ -63,6 +78,10 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
       public void Dispose()
       {
+         if (processDiscovery)
+         {
+            StopDiscovery();
+         }
       }
 
       #endregion
@@ -109,19 +128,21 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
       public void StopDiscovery()
       {
          this.logger.Info("SatoGLPrinterDiscoverer, stop discovery");
-         // Waits a fixed 3 seconds for the thread to notice the flag, but does not join it. The
-         // known-printer table is then cleared, so the next start reports every printer as new
-         // again.
+         // Waits for the thread to finish the scan it is in, unless called from that thread by a
+         // PrinterDiscovered handler. The known-printer table is then cleared, so the next start
+         // reports every printer as new again.
          processDiscovery = false;
-         DateTime dtStop = DateTime.Now;
-         while(((TimeSpan)(DateTime.Now - dtStop)).TotalSeconds < 3.0)
+         if (discoveryThread != null && discoveryThread != Thread.CurrentThread)
          {
-            Thread.Sleep(100);
+            discoveryThread.Join();
          }
 
          if (printers != null)
          {
-            printers.Clear();
+            lock (printers.SyncRoot)
+            {
+               printers.Clear();
+            }
          }
       }
 

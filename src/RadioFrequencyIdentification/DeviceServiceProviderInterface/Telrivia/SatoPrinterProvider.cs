@@ -170,6 +170,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             // The alive flag makes Shutdown run only once, so a later Dispose does nothing.
             if (this.alive)
             {
+                // Stops a discovery still running, so no printer is reported after Shutdown.
+                this.discoverer.Dispose();
                 connectionManager.Dispose();
                 notificationsManager.Dispose();
                 this.alive = false;
