@@ -46,6 +46,12 @@ namespace Telrivia.Tests
                 session.Reply(new RemovePrintTemplateCommand("LABEL_A"));
                 Assert.Equal(new[] { 2 }, session.Printer.Templates.Keys);
                 Assert.Contains("does not exist", session.Send(new RemovePrintTemplateCommand("LABEL_A")).Details);
+
+                // A field without a rotation command is read as not rotated.
+                session.Reply(new AddPrintTemplateCommand(Encoding.ASCII.GetBytes(
+                    "<A><YS,003></Y,PLAIN></X,1,1,TEXT1><H0100><V0100><L0101><XM><Z>".Replace("<", "\u001b").Replace(">", ""))));
+                PrintTemplateField plain = session.Reply(new GetStandardizedPrintTemplateCommand("PLAIN")).Response.StandardizedTemplate.Single();
+                Assert.Equal(0, Assert.IsType<TextField>(plain).Rotation);
             }
         }
 

@@ -1989,7 +1989,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         String name = "";
                         String x_pos = "";
                         String y_pos = "";
-                        String angle_str = "";
+                        // A field without a rotation command is not rotated.
+                        String angle_str = "0";
                         String[] cmdStrList = fieldCmdString.Split(",".ToCharArray());
                         String fieldFormat = cmdStrList[1];
                         String fieldSeq = cmdStrList[2];    //this is field sequence, impossible to use since it cannot reflect the offline file
