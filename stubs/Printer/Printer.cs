@@ -337,14 +337,14 @@ namespace PrinterStandIn
         {
             Interlocked.Increment(ref reboots);
             c.Download = false;
-            c.OkPending = false;
+            c.AckPending = false;
             return STX + "RS" + ETX;
         }
 
         /// <summary>Handles one ESC A .. ESC Z job; returns the reply or null.</summary>
         private string HandleJob(Connection c, string job)
         {
-            c.OkPending = false;
+            c.AckPending = false;
             if (job.Contains(ESC + "YS,"))
             {
                 int number = ParseInt(After(job, ESC + "YS,"));
@@ -474,12 +474,12 @@ namespace PrinterStandIn
             }
         }
 
-        /// <summary>Download mode: EOT 1 answers DL, content is stored and answered OK after a quiet time.</summary>
+        /// <summary>Download mode: EOT 1 answers DL, content is stored and answered ACK after a quiet time.</summary>
         private void HandleDownloadPacket(Connection c, string packet)
         {
             if (packet == DownloadEot)
             {
-                c.OkPending = false;
+                c.AckPending = false;
                 Record(packet);
                 Reply(c, STX + "DL" + ETX);
                 return;
@@ -487,7 +487,7 @@ namespace PrinterStandIn
             bool job = packet.StartsWith(ESC + "A", StringComparison.Ordinal) && packet.Contains(ESC + "Z");
             if (job || packet.StartsWith(NxReboot, StringComparison.Ordinal))
             {
-                c.OkPending = false;
+                c.AckPending = false;
                 int length = job ? packet.IndexOf(ESC + "Z", StringComparison.Ordinal) + 2 : NxReboot.Length;
                 string request = packet.Substring(0, length);
                 c.Buffer = packet.Substring(length) + c.Buffer;
@@ -500,17 +500,17 @@ namespace PrinterStandIn
             {
                 firmwareReceived.Append(packet);
             }
-            c.OkPending = true;
+            c.AckPending = true;
             c.LastContent = DateTime.UtcNow;
         }
 
-        /// <summary>Sends the pending OK once the line has been quiet long enough.</summary>
+        /// <summary>Sends the pending ACK once the line has been quiet long enough.</summary>
         private void CheckDownloadReply(Connection c)
         {
-            if (c.OkPending && (DateTime.UtcNow - c.LastContent).TotalMilliseconds >= QuietMs)
+            if (c.AckPending && (DateTime.UtcNow - c.LastContent).TotalMilliseconds >= QuietMs)
             {
-                c.OkPending = false;
-                Reply(c, STX + "OK" + ETX);
+                c.AckPending = false;
+                Reply(c, ACK.ToString());
             }
         }
 
@@ -612,7 +612,7 @@ namespace PrinterStandIn
             public Thread Thread;
             public string Buffer = "";
             public bool Download;
-            public bool OkPending;
+            public bool AckPending;
             public DateTime LastContent;
 
             public void Close()

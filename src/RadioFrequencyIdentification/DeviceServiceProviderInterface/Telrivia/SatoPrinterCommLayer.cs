@@ -1335,6 +1335,9 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
 
                         this.delay(100, 100);
+                        // The EOT reply is an STX/ETX frame; the reply to the content is ACK or
+                        // NAK, read in the content phase below.
+                        this.currentPrinterCommand = ProviderCommand.UpgradeFirwareVersion_SendEOT;
                         this.SendCommand(eot);
                         logger.Info("command sent, some reponse is expected from the printer {0}", cmdBuff.ToString());
                         if (!this.callCompleteEvent.WaitOne(8000, true))
@@ -1347,6 +1350,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                             return resparam;
                         }
                         this.delay(100, 100);
+                        this.currentPrinterCommand = ProviderCommand.UpgradeFirwareVersion_SendFirmwareContent;
                         while (content.Length > 0)
                         {
                             // Content goes out in pieces of at most 1024 characters, with a
