@@ -244,10 +244,9 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         }
 
         /// <summary>
-        /// Static, so every instance in the process shares it. It is set from the MAC address when
-        /// the firmware reply arrives, and it names the persistence file.
+        /// Set from the MAC address when the firmware reply arrives; it names the persistence file.
         /// </summary>
-        private static string deviceId = "";
+        private string deviceId = "";
 
         /// <summary>
         /// name of printer
@@ -2706,9 +2705,9 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     }
                 }
             }
-            // deviceId is static and is resolved from the host's MAC address. It names the
-            // persistent "<deviceId>.xml" file, so Open must reach this point before that file is
-            // read or written.
+            // deviceId is resolved from the host's MAC address. It names the persistent
+            // "<deviceId>.xml" file, so Open must reach this point before that file is read or
+            // written.
             deviceId = helper.GetMacAddress(tcpSettings.Host);
             logger.Info("Printer mac address {0}", deviceId);
             rxString = "";
