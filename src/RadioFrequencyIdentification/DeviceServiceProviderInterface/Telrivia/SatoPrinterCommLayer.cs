@@ -301,7 +301,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     bool opened = transport.Open();
                     if (!opened)
                     {
-                        Close();
+                        transport.Close();
                         throw new RfidProviderException("Opening the reader port failed.");
                     }
 
@@ -387,8 +387,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             lock (this)
             {
                 // Close on a connection that was never opened, or already closed, throws
-                // connectionDownException. Open's failure path, which calls Close, can therefore
-                // throw that exception in place of the RfidProviderException.
+                // connectionDownException.
                 if (this.transport != null && opened)
                 {
                     this.transport.Close();
