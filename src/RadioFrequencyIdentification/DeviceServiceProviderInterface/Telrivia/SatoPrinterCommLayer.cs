@@ -782,10 +782,15 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 {
                     foreach (KeyValuePair<PropertyKey, object> kvp in cmd.PropertyProfile)
                     {
-                        // Each property is applied in turn. An error result from SetProperty is
-                        // ignored, so the profile is stored and reported as applied even when a
-                        // value was rejected.
-                        SetProperty(kvp.Key.PropertyName, kvp.Value.ToString());
+                        // Each property is applied in turn. The first value rejected ends the
+                        // command with its error, and the profile is not stored.
+                        string result = SetProperty(kvp.Key.PropertyName, kvp.Value.ToString());
+                        if (result != "")
+                        {
+                            resparam[0] = cmd;
+                            resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
+                            return resparam;
+                        }
                     }
                     currentProfile = cmd.PropertyProfile;
                     cmd.Response = new ApplyPropertyProfileResponse();
