@@ -76,9 +76,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             foreach (KeyValuePair<string, object> entry in paramsInArray)
             {
                 paramNames[x] = entry.Key; 
-                // Every parameter value must be a string. A value of another type fails this cast,
-                // and a null value reaches the length check as null.
-                paramValues[x] = (string) entry.Value;
+                // Values are checked as text, as CommandHelper reads them; a null value is empty.
+                paramValues[x] = Convert.ToString(entry.Value);
                 ++x;
             }
 
@@ -324,16 +323,18 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
                 if (possibleValues.Trim().Length == 0) return true;
 
-                // A '-' in PossibleValues is read as an inclusive "min-max" range. For "1-10", the
-                // values 1 and 10 pass and 11 fails.
-                if (possibleValues.IndexOf('-') >= 0)
+                // A '-' after the first character in PossibleValues is read as an inclusive
+                // "min-max" range, so the minimum may be negative. For "1-10", the values 1 and 10
+                // pass and 11 fails.
+                int rangeDash = possibleValues.IndexOf('-', 1);
+                if (rangeDash >= 0)
                 {
 
                     long maxValue = 0;
                     long minValue = 0;
 
-                    minValue = long.Parse((possibleValues.Split('-'))[0]);
-                    maxValue = long.Parse((possibleValues.Split('-'))[1]);
+                    minValue = long.Parse(possibleValues.Substring(0, rangeDash));
+                    maxValue = long.Parse(possibleValues.Substring(rangeDash + 1));
 
                     logger.Info("Max value : " + maxValue);
                     logger.Info("Min value : " + minValue);
@@ -349,8 +350,9 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     }
                     return false;
                 }
-                else if (possibleValues.IndexOf(',') >= 0)
+                else
                 {
+                    // A list of one or more comma-separated values.
                     long valueLong = long.Parse(value);
 
                     String[] values = possibleValues.Split(',');
@@ -365,8 +367,6 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     }
                 }
 
-                // A single integer in PossibleValues, with neither '-' nor ',', matches nothing
-                // and rejects every value.
                 return false;
             }
 
