@@ -283,10 +283,13 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         public bool canPingIPAddress(string ipAddress)
         {
             bool canPing = true;
-            Ping ping1 = new Ping();
-            // Waits at most 120 ms. Only unreachable or timed-out replies count as failure; other
-            // non-success statuses still return true, and a PingException is not caught.
-            PingReply reply = ping1.Send(ipAddress,120);
+            PingReply reply;
+            using (Ping ping1 = new Ping())
+            {
+                // Waits at most 120 ms. Only unreachable or timed-out replies count as failure;
+                // other non-success statuses still return true, and a PingException is not caught.
+                reply = ping1.Send(ipAddress,120);
+            }
             if (reply.Status == IPStatus.DestinationUnreachable ||
                    reply.Status == IPStatus.TimedOut)
             {
