@@ -256,16 +256,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
       private bool IsPrinterExist(PrinterInfo information)
       {
-         foreach (Object key in this.printers.Keys)
-         {
-            PrinterInfo printInfo = ((PrinterInfo)key);
-            if (printInfo.macAddress == information.macAddress && printInfo.ipAddress.ToString() == information.ipAddress.ToString())
-            {
-               return true;
-            }
-         }
-
-         return false;
+         // PrinterInfo's Equals compares the MAC and IP addresses.
+         return this.printers.ContainsKey(information);
       }
    }
 }
