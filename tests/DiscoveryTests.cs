@@ -54,7 +54,7 @@ namespace Telrivia.Tests
                 Assert.Equal(3, found.Count);
                 Assert.Equal(3, WaitForPrinters(4, 2000));
 
-                // A scan still running when StopDiscovery is called ends before it returns: no printer is reported after it.
+                // A scan still running when StopDiscovery is called ends, and reports its printer, before StopDiscovery returns.
                 IxneVik.SATOGLFinder.SearchTimeout = 4000;
                 provider.StartDiscovery();
                 Thread.Sleep(500);
