@@ -561,14 +561,14 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     StringBuilder sndCommand = new StringBuilder();
                     // ESC A ... ESC Z frames one job. IP0 carries the tag data to write, and Q1
                     // asks for one label. The printer sends no reply for this.
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("A");
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("IP0");
                     sndCommand.Append(Encoding.ASCII.GetString(cmd.GetTagData()));
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("Q1");
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("Z");
 
                     this.SendCommand(sndCommand.ToString());
@@ -710,21 +710,21 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
                     if (this.isNXPrinter)
                     {
-                        sndCommand.Append((char)27);
+                        sndCommand.Append(CommandConstants.ESC);
                         sndCommand.Append("A");
-                        sndCommand.Append((char)18);
+                        sndCommand.Append(CommandConstants.DC2);
                         sndCommand.Append("PJ");
                         sndCommand.Append(",U1,NO");
-                        sndCommand.Append((char)27);
+                        sndCommand.Append(CommandConstants.ESC);
                         sndCommand.Append("Z");
                     }
                     else
                     {
-                        sndCommand.Append((char)27);
+                        sndCommand.Append(CommandConstants.ESC);
                         sndCommand.Append("A");
-                        sndCommand.Append((char)27);
+                        sndCommand.Append(CommandConstants.ESC);
                         sndCommand.Append("IP1");
-                        sndCommand.Append((char)27);
+                        sndCommand.Append(CommandConstants.ESC);
                         sndCommand.Append("Z");
                     }
                     this.readTagData = "";
@@ -893,7 +893,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     {
                         cmd.Response = new VendorDefinedResponse("COMMAND_BUFFER", new VendorSpecificInformation());
                         cmd.Response.VendorDefinedReplies = new VendorSpecificInformation();
-                        cmd.Response.VendorDefinedReplies.Add("COMMAND_BUFFER",cmdBuffer.ToString().Replace(((char)27).ToString(), "[ESC]"));
+                        cmd.Response.VendorDefinedReplies.Add("COMMAND_BUFFER",cmdBuffer.ToString().Replace(CommandConstants.ESC.ToString(), "[ESC]"));
                     }
                     else if (cmd.Name.ToUpper() == "PRINT")
                     {
@@ -1155,21 +1155,21 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         // "[ESC]" placeholders from GET_CMD_BUFF output become real ESC
                         // characters. ESC A and ESC Z are added only when the buffer lacks them,
                         // so a buffer that already has its own frame is not wrapped twice.
-                        string tmpStr = commandStr.ToString().Replace("[ESC]", (((char)27).ToString()));
+                        string tmpStr = commandStr.ToString().Replace("[ESC]", (CommandConstants.ESC.ToString()));
                         commandStr = new StringBuilder();
                         StringBuilder tmpCmdSB = new StringBuilder();
-                        tmpCmdSB.Append((char)27);
+                        tmpCmdSB.Append(CommandConstants.ESC);
                         tmpCmdSB.Append('A');
-                        tmpCmdSB.Append((char)27);
+                        tmpCmdSB.Append(CommandConstants.ESC);
                         if (tmpStr.IndexOf(tmpCmdSB.ToString()) < 0)
                         {
-                            commandStr.Append((char)27);
+                            commandStr.Append(CommandConstants.ESC);
                             commandStr.Append('A');
                         }
                         commandStr.Append(tmpStr);
 
                         tmpCmdSB = new StringBuilder();
-                        tmpCmdSB.Append((char)27);
+                        tmpCmdSB.Append(CommandConstants.ESC);
                         tmpCmdSB.Append('Z');
                         if (tmpStr.IndexOf(tmpCmdSB.ToString()) < 0)
                         {
@@ -1280,7 +1280,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
                     // EOT (0x04) followed by "1" opens each transfer phase. The printer must
                     // answer each EOT within the timeout before the matching content is sent.
-                    cmdBuff.Append((char)4);
+                    cmdBuff.Append(CommandConstants.EOT);
                     cmdBuff.Append("1");
                     String eot = cmdBuff.ToString();
 
@@ -1291,11 +1291,11 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
                     //send out command to activate firmware upgrade
                     cmdBuff = new StringBuilder();
-                    cmdBuff.Append((char)27);
+                    cmdBuff.Append(CommandConstants.ESC);
                     cmdBuff.Append("A");
-                    cmdBuff.Append((char)27);
+                    cmdBuff.Append(CommandConstants.ESC);
                     cmdBuff.Append("DL");
-                    cmdBuff.Append((char)27);
+                    cmdBuff.Append(CommandConstants.ESC);
                     cmdBuff.Append("Z");
                     // This state sends the next STX/ETX reply to the firmware handler, so the
                     // replies to EOT release callCompleteEvent.
@@ -1535,12 +1535,12 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     StringBuilder sndCommand = new StringBuilder();
 
                     //format "/G," with comma, 1 is fixed parameter for specifying ".LBL" Template
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("A");
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("/G");
                     sndCommand.Append(",1");
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("Z");
                     this.readTagData = "";
                     currentPrinterCommand = ProviderCommand.GetAllPrintTemplateNames;
@@ -1594,15 +1594,15 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     StringBuilder sndCommand = new StringBuilder();
 
                     //format "/G," with comma, 4 is fixed parameter for specifying printer template
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("A");
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("/G");
                     sndCommand.Append(",4,");
                     // Control characters 0x01 and 0x08 are removed from the name, matching how
                     // names are cleaned when the template list is parsed.
                     sndCommand.Append(cmd.TemplateName.Replace("\x1", "").Replace('\x8'.ToString(),"").Trim());
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("Z");
                     this.readTagData = "";
                     this.ackStatus = '\0';
@@ -1621,7 +1621,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         return resparam;
                     }
                     // An empty template is returned only when ackStatus holds NAK.
-                    if (this.ackStatus == (char)0x15)
+                    if (this.ackStatus == CommandConstants.NAK)
                     {
                         cmd.Response = new GetPrintTemplateResponse(new byte[0]);
                     }
@@ -1664,12 +1664,12 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     GetAllPrintTemplatesCommand cmd = (GetAllPrintTemplatesCommand)command;
                     StringBuilder sndCommand = new StringBuilder();
                     //format "/G," with comma, 2 is fixed parameter for specifying SBPL Template
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("A");
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("/G");
                     sndCommand.Append(",2");
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("Z");
                     this.readTagData = "";
                     currentPrinterCommand = ProviderCommand.GetAllPrintTemplates;
@@ -1745,7 +1745,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
                     int formatNo = 0;
                     String formatNoStr = "";
-                    int formatNoHeader = printTemplateStr.IndexOf((char)27 + "YS,");
+                    int formatNoHeader = printTemplateStr.IndexOf(CommandConstants.ESC + "YS,");
                     logger.Info("formatNoHeader : " + formatNoHeader.ToString());
                     if (formatNoHeader < 0)
                     {
@@ -1760,23 +1760,23 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     // example "<ESC>YS,012<ESC>..." gives "012", which parses to 12. A template
                     // with no ESC after the header makes IndexOf return -1, and Substring then
                     // throws.
-                    formatNoStr = printTemplateStr.Substring(formatNoHeader, printTemplateStr.IndexOf((char)27, formatNoHeader + 1) - formatNoHeader);
+                    formatNoStr = printTemplateStr.Substring(formatNoHeader, printTemplateStr.IndexOf(CommandConstants.ESC, formatNoHeader + 1) - formatNoHeader);
                     logger.Info("Format no string : " + formatNoStr);
-                    formatNoStr = formatNoStr.Replace((char)27 + "YS,", "");
+                    formatNoStr = formatNoStr.Replace(CommandConstants.ESC + "YS,", "");
                     logger.Info("Format no string : " + formatNoStr);
 
                     formatNo = int.Parse(formatNoStr);
 
                     //format "/R," with comma, 1 is fixed parameter which mean SBPL Template
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("A");
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("/R");
                     // Parameter 1 selects SBPL templates, and the format number identifies which
                     // one to delete.
                     sndCommand.Append(",1,");
                     sndCommand.Append(formatNo.ToString());
-                    sndCommand.Append((char)27);
+                    sndCommand.Append(CommandConstants.ESC);
                     sndCommand.Append("Z");
                     this.currentPrinterCommand = ProviderCommand.RemovePrintTemplate;
                     this.SendCommand(sndCommand.ToString());
@@ -1793,7 +1793,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         return resparam;
                     }
 
-                    if (this.ackStatus == (char)0x15)
+                    if (this.ackStatus == CommandConstants.NAK)
                     {
                         result = "NAK response from the printer";
                         resparam[0] = cmd;
@@ -1840,8 +1840,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     int formatNoReplaced = 0;
                     String formatNoStr = "";
                     String templateNameStr = "";
-                    int formatNoHeader = cmdStr.IndexOf((char)27 + "YS,");
-                    int templateNameHeader = cmdStr.IndexOf((char)27 + "/Y,");
+                    int formatNoHeader = cmdStr.IndexOf(CommandConstants.ESC + "YS,");
+                    int templateNameHeader = cmdStr.IndexOf(CommandConstants.ESC + "/Y,");
                     logger.Info("formatNoHeader : " + formatNoHeader.ToString());
                     logger.Info("templateNameHeader : " + templateNameHeader.ToString());
                     if (formatNoHeader < 0 || templateNameHeader < 0)
@@ -1856,19 +1856,19 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
                     // Same extraction as in SendRemovePrintTemplateCommand. It assumes another ESC
                     // command follows the format number in the uploaded template.
-                    formatNoStr = cmdStr.Substring(formatNoHeader, cmdStr.IndexOf((char)27, formatNoHeader + 1) - formatNoHeader);
+                    formatNoStr = cmdStr.Substring(formatNoHeader, cmdStr.IndexOf(CommandConstants.ESC, formatNoHeader + 1) - formatNoHeader);
                     logger.Info("Format no string : " + formatNoStr);
-                    formatNoStr = formatNoStr.Replace((char)27 + "YS,", "");
+                    formatNoStr = formatNoStr.Replace(CommandConstants.ESC + "YS,", "");
                     logger.Info("Format no string : " + formatNoStr);
 
                     formatNo = int.Parse(formatNoStr);
 
-                    templateNameStr = cmdStr.Substring(templateNameHeader, cmdStr.IndexOf((char)27, templateNameHeader + 1) - templateNameHeader);
+                    templateNameStr = cmdStr.Substring(templateNameHeader, cmdStr.IndexOf(CommandConstants.ESC, templateNameHeader + 1) - templateNameHeader);
                     // The name is trimmed of trailing NULs and spaces before the "/Y," prefix is
                     // removed, so padding from fixed-width fields does not make a lookup miss.
                     templateNameStr = templateNameStr.TrimEnd(new char[] { '\0', ' ' });
                     logger.Info("Template name string : " + templateNameStr);
-                    templateNameStr = templateNameStr.Replace((char)27 + "/Y,", "");
+                    templateNameStr = templateNameStr.Replace(CommandConstants.ESC + "/Y,", "");
                     logger.Info("Check for existent of the print template name '" + templateNameStr + "'");
 
                     //check for existent of the print template name
@@ -1893,8 +1893,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     logger.Info("Available format no : " + formatNoReplaced.ToString());
                     if (formatNoReplaced != formatNo)
                     {
-                        String findString = ((char)27).ToString() + "YS," + formatNoStr;
-                        String replaceString = ((char)27).ToString() + "YS," + formatNoReplaced.ToString();
+                        String findString = CommandConstants.ESC.ToString() + "YS," + formatNoStr;
+                        String replaceString = CommandConstants.ESC.ToString() + "YS," + formatNoReplaced.ToString();
                         logger.Info("findString : " + findString);
                         logger.Info("replaceString : " + replaceString);
                         // Replace uses the digits exactly as written, so "ESC YS,005" is found
@@ -1973,7 +1973,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     // Template fields start with "ESC /X,". After splitting on commas, item 1 is
                     // the format, item 2 the sequence number and item 3 starts with the field name
                     // up to the next ESC.
-                    String findStr = ((char)27).ToString() + "/X,";
+                    String findStr = CommandConstants.ESC.ToString() + "/X,";
 
                     int fieldFoundAt = 0;
                     String fieldCmdString = "";
@@ -1991,7 +1991,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                             break;
                         }
 
-                        int fieldFoundAtEnd = printTemplateStr.IndexOf(((char)27).ToString() + "/X", fieldFoundAt + 1);
+                        int fieldFoundAtEnd = printTemplateStr.IndexOf(CommandConstants.ESC.ToString() + "/X", fieldFoundAt + 1);
                         fieldCmdString = printTemplateStr.Substring(fieldFoundAt);
                         String name = "";
                         String x_pos = "";
@@ -2002,17 +2002,17 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         String fieldFormat = cmdStrList[1];
                         String fieldSeq = cmdStrList[2];    //this is field sequence, impossible to use since it cannot reflect the offline file
 
-                        name = cmdStrList[3].Substring(0, cmdStrList[3].IndexOf((char)27));
-                        String fieldDetailSub = cmdStrList[3].Substring(cmdStrList[3].IndexOf((char)27));
+                        name = cmdStrList[3].Substring(0, cmdStrList[3].IndexOf(CommandConstants.ESC));
+                        String fieldDetailSub = cmdStrList[3].Substring(cmdStrList[3].IndexOf(CommandConstants.ESC));
 
                         //get field type and rotation angle
-                        if (fieldDetailSub.StartsWith(((char)27).ToString() + "%") || fieldDetailSub.StartsWith(((char)27).ToString() + "H") || fieldDetailSub.StartsWith(((char)27).ToString() + "V"))
+                        if (fieldDetailSub.StartsWith(CommandConstants.ESC.ToString() + "%") || fieldDetailSub.StartsWith(CommandConstants.ESC.ToString() + "H") || fieldDetailSub.StartsWith(CommandConstants.ESC.ToString() + "V"))
                         {
-                            int angle_i = fieldDetailSub.IndexOf(((char)27).ToString() + "%");
+                            int angle_i = fieldDetailSub.IndexOf(CommandConstants.ESC.ToString() + "%");
                             if (angle_i >= 0)
                             {
-                                angle_str = fieldDetailSub.Substring(angle_i, fieldDetailSub.IndexOf((char)27, angle_i + 1) - angle_i);
-                                angle_str = angle_str.Replace((char)27 + "%", "");
+                                angle_str = fieldDetailSub.Substring(angle_i, fieldDetailSub.IndexOf(CommandConstants.ESC, angle_i + 1) - angle_i);
+                                angle_str = angle_str.Replace(CommandConstants.ESC + "%", "");
                                 // Rotation codes 1, 2 and 3 map to 90, 180 and 270 degrees. Any
                                 // other code is passed on as is, and long.Parse below must accept
                                 // it.
@@ -2035,30 +2035,30 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                                 fieldDetailSub = fieldDetailSub.Substring(angle_i + 3);
                             }
 
-                            int x_pos_i = fieldDetailSub.IndexOf(((char)27).ToString() + "H");
+                            int x_pos_i = fieldDetailSub.IndexOf(CommandConstants.ESC.ToString() + "H");
                             if (x_pos_i >= 0)
                             {
-                                x_pos = fieldDetailSub.Substring(x_pos_i, fieldDetailSub.IndexOf((char)27, x_pos_i + 1) - x_pos_i);
-                                x_pos = x_pos.Replace((char)27 + "H", "");
+                                x_pos = fieldDetailSub.Substring(x_pos_i, fieldDetailSub.IndexOf(CommandConstants.ESC, x_pos_i + 1) - x_pos_i);
+                                x_pos = x_pos.Replace(CommandConstants.ESC + "H", "");
                                 fieldDetailSub = fieldDetailSub.Substring(x_pos_i + 6);
                             }
 
-                            int y_pos_i = fieldDetailSub.IndexOf(((char)27).ToString() + "V");
+                            int y_pos_i = fieldDetailSub.IndexOf(CommandConstants.ESC.ToString() + "V");
                             if (y_pos_i >= 0)
                             {
-                                y_pos = fieldDetailSub.Substring(y_pos_i, fieldDetailSub.IndexOf((char)27, y_pos_i + 1) - y_pos_i);
-                                y_pos = y_pos.Replace((char)27 + "V", "");
+                                y_pos = fieldDetailSub.Substring(y_pos_i, fieldDetailSub.IndexOf(CommandConstants.ESC, y_pos_i + 1) - y_pos_i);
+                                y_pos = y_pos.Replace(CommandConstants.ESC + "V", "");
                                 fieldDetailSub = fieldDetailSub.Substring(y_pos_i + 6);
                             }
 
                             //handle text font info e.g text size, bold etc    
                             string textWidthMultiplier = "1";
                             string textHeightMultiplier = "1";
-                            int text_i = fieldDetailSub.IndexOf((char)27 + "L");
+                            int text_i = fieldDetailSub.IndexOf(CommandConstants.ESC + "L");
                             if (text_i >= 0)
                             {
-                                String textInfo = fieldDetailSub.Substring(text_i, fieldDetailSub.IndexOf((char)27, text_i + 1) - text_i);
-                                textInfo = textInfo.Replace((char)27 + "L", "");
+                                String textInfo = fieldDetailSub.Substring(text_i, fieldDetailSub.IndexOf(CommandConstants.ESC, text_i + 1) - text_i);
+                                textInfo = textInfo.Replace(CommandConstants.ESC + "L", "");
                                 // L carries 2 digits of height multiplier followed by the width
                                 // multiplier. For example "0102" gives height "01" and width "02".
                                 textWidthMultiplier = textInfo.Substring(2);
@@ -2213,9 +2213,9 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 StringBuilder cmdBuff = new StringBuilder();
                 // SOH "SB" followed by DC2 "PC" asks for the firmware and system version. The
                 // reply is handled by ProcessGetFirmwareResponse, which sets enquiryEvent.
-                cmdBuff.Append((char)1);
+                cmdBuff.Append(CommandConstants.SOH);
                 cmdBuff.Append("SB");
-                cmdBuff.Append((char)18);
+                cmdBuff.Append(CommandConstants.DC2);
                 cmdBuff.Append("PC");
                 this.currentPrinterCommand = ProviderCommand.GetFirmwareCommand;
                 this.SendCommand(cmdBuff.ToString());
@@ -2231,7 +2231,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             String result = "";
             StringBuilder cmdBuff = new StringBuilder();
             // ENQ (0x05) asks for printer status.
-            cmdBuff.Append((char)5);
+            cmdBuff.Append(CommandConstants.ENQ);
             this.currentPrinterCommand = ProviderCommand.GetPrinterStatus;
             this.SendCommand(cmdBuff.ToString());
 
@@ -2297,12 +2297,12 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             try
             {
-                cmdBuff.Append((char)27);
+                cmdBuff.Append(CommandConstants.ESC);
                 cmdBuff.Append("A");
-                cmdBuff.Append((char)27);
+                cmdBuff.Append(CommandConstants.ESC);
                 cmdBuff.Append("/A");
                 cmdBuff.Append(",0");       //"0": Supported protocol
-                cmdBuff.Append((char)27);
+                cmdBuff.Append(CommandConstants.ESC);
                 cmdBuff.Append("Z");
                 currentPrinterCommand = ProviderCommand.GetSupportedAirProtocol;
                 this.SendCommand(cmdBuff.ToString());
@@ -2343,12 +2343,12 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             StringBuilder cmdBuff = new StringBuilder();
             try
             {
-                cmdBuff.Append((char)27);
+                cmdBuff.Append(CommandConstants.ESC);
                 cmdBuff.Append("A");
-                cmdBuff.Append((char)27);
+                cmdBuff.Append(CommandConstants.ESC);
                 cmdBuff.Append("/A");
                 cmdBuff.Append(",1");       //"1": protocol in use now
-                cmdBuff.Append((char)27);
+                cmdBuff.Append(CommandConstants.ESC);
                 cmdBuff.Append("Z");
                 currentPrinterCommand = ProviderCommand.GetCurrentAirProtocol;
                 this.SendCommand(cmdBuff.ToString());
@@ -2417,12 +2417,12 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     return result;
                 }
 
-                cmdBuff.Append((char)27);
+                cmdBuff.Append(CommandConstants.ESC);
                 cmdBuff.Append("A");
-                cmdBuff.Append((char)27);
+                cmdBuff.Append(CommandConstants.ESC);
                 cmdBuff.Append("/A");
                 cmdBuff.Append(",2," + airProtoclInt.ToString());
-                cmdBuff.Append((char)27);
+                cmdBuff.Append(CommandConstants.ESC);
                 cmdBuff.Append("Z");
                 currentPrinterCommand = ProviderCommand.SetCurrentAirProtocol;
                 this.SendCommand(cmdBuff.ToString());
@@ -2435,7 +2435,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 }
                 // An empty return string means success, and callers treat any text as the error
                 // message.
-                if (ackStatus == (char)0x15)
+                if (ackStatus == CommandConstants.NAK)
                 {
                     result = "NAK response from the printer";
                     return result;
@@ -2470,17 +2470,17 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             // NX printers reboot with DC2 "DC". Other printers use the framed RS0 command.
             if (this.isNXPrinter)
             {
-                cmdbuff.Append((char)18);
+                cmdbuff.Append(CommandConstants.DC2);
                 cmdbuff.Append("DC");
             }
             else
             {
-                cmdbuff.Append((char)27);
+                cmdbuff.Append(CommandConstants.ESC);
                 cmdbuff.Append("A");
-                cmdbuff.Append((char)27);
+                cmdbuff.Append(CommandConstants.ESC);
                 cmdbuff.Append("RS");
                 cmdbuff.Append("0");
-                cmdbuff.Append((char)27);
+                cmdbuff.Append(CommandConstants.ESC);
                 cmdbuff.Append("Z");
             }
 
@@ -2645,8 +2645,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             // Frames are STX (0x02) ... ETX (0x03). LastIndexOf for STX skips any earlier partial
             // frame, so only the newest header counts. If ETX comes before that header, the buffer
             // holds only stale data and is discarded.
-            int headerStringIndex = rxString.LastIndexOf((char)0x02);
-            int trailerIndex = rxString.IndexOf((char)0x03);
+            int headerStringIndex = rxString.LastIndexOf(CommandConstants.STX);
+            int trailerIndex = rxString.IndexOf(CommandConstants.ETX);
             if (headerStringIndex < 0)
             {
                 return;
@@ -2685,8 +2685,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 // STX and ETX become '\0' so Trim can strip them at the ends, then any remaining
                 // '\0' becomes a space. The first 16 characters hold the main controller firmware
                 // version.
-                bufStr2 = bufStr2.Replace((char)0x02, '\0');
-                bufStr2 = bufStr2.Replace((char)0x03, '\0');
+                bufStr2 = bufStr2.Replace(CommandConstants.STX, '\0');
+                bufStr2 = bufStr2.Replace(CommandConstants.ETX, '\0');
                 bufStr2 = bufStr2.Trim().Replace('\0', ' ');
                 string maincontrollFirmwareVersion = bufStr2.Substring(0, 16).Trim();
 
@@ -2731,8 +2731,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             // For tag data the first STX is used, unlike the other handlers, which use the last
             // one.
-            int headerStringIndex = rxString.IndexOf((char)0x02);
-            int trailerIndex = rxString.IndexOf((char)0x03);
+            int headerStringIndex = rxString.IndexOf(CommandConstants.STX);
+            int trailerIndex = rxString.IndexOf(CommandConstants.ETX);
             if (headerStringIndex < 0)
             {
                 return;
@@ -2808,8 +2808,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     // string append STX
                     int statusHeaderIndex = -1;
                     int statusTrailerIndex = -1;
-                    statusHeaderIndex = rxString.IndexOf((char)0x02);
-                    statusTrailerIndex = rxString.IndexOf((char)0x03);
+                    statusHeaderIndex = rxString.IndexOf(CommandConstants.STX);
+                    statusTrailerIndex = rxString.IndexOf(CommandConstants.ETX);
                     logger.Info("Index of STX char " + statusHeaderIndex);
                     logger.Info("Index of ETX char " + statusTrailerIndex);
                     // Returning here still runs the finally block, so the waiter is released and
@@ -2886,8 +2886,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             if (rxString.Length >= 32)
             {
                 // string append STX
-                logger.Info("Index of STX char " + rxString.IndexOf((char)0x02));
-                statusCode = rxString[rxString.IndexOf((char)0x02) + 3];
+                logger.Info("Index of STX char " + rxString.IndexOf(CommandConstants.STX));
+                statusCode = rxString[rxString.IndexOf(CommandConstants.STX) + 3];
             }
             else
             {
@@ -2914,8 +2914,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             // out.
             if (this.currentPrinterCommand == ProviderCommand.UpgradeFirwareVersion_SendEOT)
             {
-                int startI = rxString.LastIndexOf((char)0x02);
-                int endI = rxString.IndexOf((char)0x03);
+                int startI = rxString.LastIndexOf(CommandConstants.STX);
+                int endI = rxString.IndexOf(CommandConstants.ETX);
                 if (startI < 0)
                 {
                     return;
@@ -2936,12 +2936,12 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             {
                 logger.Info("Firware content command response : {0}", rxString);
 
-                if (rxString.IndexOf((char)0x06) >= 0)
+                if (rxString.IndexOf(CommandConstants.ACK) >= 0)
                 {
                     logger.Info("Download successful");
                 }
 
-                if (rxString.IndexOf((char)0x15) >= 0)
+                if (rxString.IndexOf(CommandConstants.NAK) >= 0)
                 {
                     logger.Info("Download unsuccessful");
                     return;
@@ -2957,8 +2957,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         private void ProcessRebootResponse()
         {
             logger.Info("Processing reboot printer message");
-            int startI = rxString.LastIndexOf((char)0x02);
-            int endI = rxString.IndexOf((char)0x03);
+            int startI = rxString.LastIndexOf(CommandConstants.STX);
+            int endI = rxString.IndexOf(CommandConstants.ETX);
             if (startI < 0)
             {
                 return;
@@ -2989,7 +2989,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 logger.Info("Processing get current print template name message");
 
             //NAK received
-            if (rxString.IndexOf((char)0x15) >= 0)
+            if (rxString.IndexOf(CommandConstants.NAK) >= 0)
             {
                 logger.Info("NAK received for GetCurrentPrintTemplateName command");
                 rxString = "";
@@ -2997,8 +2997,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 return;
             }
 
-            int startI = rxString.LastIndexOf((char)0x02);
-            int endI = rxString.IndexOf((char)0x03);
+            int startI = rxString.LastIndexOf(CommandConstants.STX);
+            int endI = rxString.IndexOf(CommandConstants.ETX);
             if (startI < 0)
             {
                 return;
@@ -3015,8 +3015,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             String outStr = rxString.Substring(startI + 1, endI - (startI + 1));
             logger.Info("response : {0}", outStr);
-            outStr = outStr.Replace((char)0x02, '\0');
-            outStr = outStr.Replace((char)0x03, '\0');
+            outStr = outStr.Replace(CommandConstants.STX, '\0');
+            outStr = outStr.Replace(CommandConstants.ETX, '\0');
             outStr = outStr.Trim().Replace('\0', ' ');
 
             rxString = "";
@@ -3036,13 +3036,13 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             // On NAK the handler returns without setting the event, so the caller only finds out
             // by timing out.
-            if (outStr.IndexOf((char)0x15) >= 0)
+            if (outStr.IndexOf(CommandConstants.NAK) >= 0)
             {
                 logger.Info("NAK received for SetCurrentPrintTemplateName command");
                 return;
             }
             // not receiving NAK is equivalent to receiving ACK
-            if (outStr.IndexOf((char)0x06) < 0)
+            if (outStr.IndexOf(CommandConstants.ACK) < 0)
             {
                 logger.Info("ACK received for SetCurrentPrintTemplateName command");
             }
@@ -3063,26 +3063,26 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             }
 
             //NAK received
-            if (rxString.IndexOf((char)0x15) >= 0)
+            if (rxString.IndexOf(CommandConstants.NAK) >= 0)
             {
                 logger.Info("NAK received for GetAllPrintTemplateNames command");
                 rxString = "";
                 // On NAK ackStatus is set to ETX, not NAK, so a NAK check on ackStatus does not
                 // see it. The caller gets back whatever names were collected, which is normally an
                 // empty list.
-                this.ackStatus = (char)0x03;
+                this.ackStatus = CommandConstants.ETX;
                 this.callCompleteEvent.Set();
                 return;
             }
 
             //return when front part is received
-            if (rxString.IndexOf((char)0x03) < 0)
+            if (rxString.IndexOf(CommandConstants.ETX) < 0)
             {
                 return;
             }
 
-            int startI = rxString.LastIndexOf((char)0x02);
-            int endI = rxString.IndexOf((char)0x03);
+            int startI = rxString.LastIndexOf(CommandConstants.STX);
+            int endI = rxString.IndexOf(CommandConstants.ETX);
             if (startI < 0)
             {
                 return;
@@ -3106,8 +3106,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             String outStr = rxString.Substring(startI + 1, endI - (startI + 1));
             logger.Info("response : {0}", outStr);
-            outStr = outStr.Replace((char)0x02, '\0');
-            outStr = outStr.Replace((char)0x03, '\0');
+            outStr = outStr.Replace(CommandConstants.STX, '\0');
+            outStr = outStr.Replace(CommandConstants.ETX, '\0');
             outStr = outStr.Trim().Replace('\0', ' ');
             // The printer echoes the request tag "[/G,1]"; it is removed so it does not become a
             // template name.
@@ -3142,17 +3142,17 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             }
 
             //NAK received
-            if (rxString.IndexOf((char)0x15) >= 0)
+            if (rxString.IndexOf(CommandConstants.NAK) >= 0)
             {
                 logger.Info("NAK received for GetPrintTemplate command");
                 rxString = "";
-                this.ackStatus = (char)0x15;
+                this.ackStatus = CommandConstants.NAK;
                 this.callCompleteEvent.Set();
                 return;
             }
 
             //return when front part is received
-            if (rxString.IndexOf((char)0x03) < 0)
+            if (rxString.IndexOf(CommandConstants.ETX) < 0)
             {
                 logger.Info("No ETX received");
                 return;
@@ -3160,8 +3160,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             logger.Info("ETX received");
 
-            int startI = rxString.LastIndexOf((char)0x02);
-            int endI = rxString.IndexOf((char)0x03);
+            int startI = rxString.LastIndexOf(CommandConstants.STX);
+            int endI = rxString.IndexOf(CommandConstants.ETX);
             if (startI < 0)
             {
                 return;
@@ -3182,8 +3182,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             String outStr = rxString.Substring(startI + 1, endI - (startI + 1));
             logger.Info("response : {0}", outStr);
-            outStr = outStr.Replace((char)0x02, '\0');
-            outStr = outStr.Replace((char)0x03, '\0');
+            outStr = outStr.Replace(CommandConstants.STX, '\0');
+            outStr = outStr.Replace(CommandConstants.ETX, '\0');
             outStr = outStr.Trim().Replace('\0', ' ');
             // The "[/G,4]" echo is removed. A doubled ESC before Z in the stored template is then
             // reduced to a single ESC Z, so the template can be sent back as is. For example
@@ -3192,11 +3192,11 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             logger.Info("Print template string : " + this.printTemplate);
 
             StringBuilder replaceStr1 = new StringBuilder();
-            replaceStr1.Append((char)27);
-            replaceStr1.Append((char)27);
+            replaceStr1.Append(CommandConstants.ESC);
+            replaceStr1.Append(CommandConstants.ESC);
             replaceStr1.Append("Z");
             StringBuilder replaceStr2 = new StringBuilder();
-            replaceStr2.Append((char)27);
+            replaceStr2.Append(CommandConstants.ESC);
             replaceStr2.Append("Z");
             this.printTemplate = this.printTemplate.Replace(replaceStr1.ToString(), replaceStr2.ToString());
 
@@ -3215,23 +3215,23 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 logger.Info("Processing get print all templates message");
 
             //NAK received
-            if (rxString.IndexOf((char)0x15) >= 0)
+            if (rxString.IndexOf(CommandConstants.NAK) >= 0)
             {
                 logger.Info("NAK received for GetPrintTemplate command");
                 rxString = "";
-                this.ackStatus = (char)0x03;
+                this.ackStatus = CommandConstants.ETX;
                 this.callCompleteEvent.Set();
                 return;
             }
 
             //return when front part is received
-            if (rxString.IndexOf((char)0x03) < 0)
+            if (rxString.IndexOf(CommandConstants.ETX) < 0)
             {
                 return;
             }
 
-            int startI = rxString.LastIndexOf((char)0x02);
-            int endI = rxString.IndexOf((char)0x03);
+            int startI = rxString.LastIndexOf(CommandConstants.STX);
+            int endI = rxString.IndexOf(CommandConstants.ETX);
             if (startI < 0)
             {
                 return;
@@ -3252,8 +3252,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             String outStr = rxString.Substring(startI + 1, endI - (startI + 1));
             logger.Info("response : {0}", outStr);
-            outStr = outStr.Replace((char)0x02, '\0');
-            outStr = outStr.Replace((char)0x03, '\0');
+            outStr = outStr.Replace(CommandConstants.STX, '\0');
+            outStr = outStr.Replace(CommandConstants.ETX, '\0');
             outStr = outStr.Trim().Replace('\0', ' ');
             // The body holds several templates back to back, each running from ESC A to ESC Z.
             // They are cut at each ESC Z, and the 2 characters of ESC Z are kept in each piece. If
@@ -3264,19 +3264,19 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             int startOfLabelIndex = 0;
             while (tmpPrintTemplateStr.Length > 0)
             {
-                startOfLabelIndex = tmpPrintTemplateStr.IndexOf((((char)27).ToString() + "A"));
-                endOfLabelIndex = tmpPrintTemplateStr.IndexOf(((char)27).ToString() + "Z");
+                startOfLabelIndex = tmpPrintTemplateStr.IndexOf((CommandConstants.ESC.ToString() + "A"));
+                endOfLabelIndex = tmpPrintTemplateStr.IndexOf(CommandConstants.ESC.ToString() + "Z");
                 logger.Info("Remaining print templates string : " + tmpPrintTemplateStr);
                 if (endOfLabelIndex > startOfLabelIndex)
                 {
                     singlePrintTemplateStr = tmpPrintTemplateStr.Substring(0, endOfLabelIndex + 2);
 
                     StringBuilder replaceStr1 = new StringBuilder();
-                    replaceStr1.Append((char)27);
-                    replaceStr1.Append((char)27);
+                    replaceStr1.Append(CommandConstants.ESC);
+                    replaceStr1.Append(CommandConstants.ESC);
                     replaceStr1.Append("Z");
                     StringBuilder replaceStr2 = new StringBuilder();
-                    replaceStr2.Append((char)27);
+                    replaceStr2.Append(CommandConstants.ESC);
                     replaceStr2.Append("Z");
                     singlePrintTemplateStr = singlePrintTemplateStr.Replace(replaceStr1.ToString(), replaceStr2.ToString());
 
@@ -3310,20 +3310,20 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 logger.Info("Processing remove print template message");
 
             //NAK received
-            if (rxString.IndexOf((char)0x15) >= 0)
+            if (rxString.IndexOf(CommandConstants.NAK) >= 0)
             {
                 // ackStatus records NAK or ACK for the caller. A reply with neither still releases
                 // the waiter, and ackStatus keeps the value the caller reset it to.
-                this.ackStatus = (char)0x15;
+                this.ackStatus = CommandConstants.NAK;
                 logger.Info("NAK received for RemovePrintTemplate command");
                 rxString = "";
                 this.callCompleteEvent.Set();
                 return;
             }
 
-            if (rxString.IndexOf((char)0x06) >= 0)
+            if (rxString.IndexOf(CommandConstants.ACK) >= 0)
             {
-                this.ackStatus = (char)0x06;
+                this.ackStatus = CommandConstants.ACK;
                 logger.Info("ACK received for RemovePrintTemplate command");
                 rxString = "";
                 this.callCompleteEvent.Set();
@@ -3401,7 +3401,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             logger.Info("Processing get supported air protocol message");
 
             //NAK received
-            if (rxString.IndexOf((char)0x15) >= 0)
+            if (rxString.IndexOf(CommandConstants.NAK) >= 0)
             {
                 logger.Info("NAK received for ProcessGetSupportedAirProtocolResponse command");
                 rxString = "";
@@ -3409,8 +3409,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 return;
             }
 
-            int startI = rxString.LastIndexOf((char)0x02);
-            int endI = rxString.IndexOf((char)0x03);
+            int startI = rxString.LastIndexOf(CommandConstants.STX);
+            int endI = rxString.IndexOf(CommandConstants.ETX);
             if (startI < 0)
             {
                 return;
@@ -3427,8 +3427,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             String outStr = rxString.Substring(startI + 1, endI - (startI + 1));
             logger.Info("response : {0}", outStr);
-            outStr = outStr.Replace((char)0x02, '\0');
-            outStr = outStr.Replace((char)0x03, '\0');
+            outStr = outStr.Replace(CommandConstants.STX, '\0');
+            outStr = outStr.Replace(CommandConstants.ETX, '\0');
             outStr = outStr.Trim().Replace('\0', ' ');
             outStr = outStr.Replace("[/A,0]", "");
 
@@ -3445,7 +3445,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             logger.Info("Processing get current air protocol message");
             
             //NAK received
-            if (rxString.IndexOf((char)0x15) >= 0)
+            if (rxString.IndexOf(CommandConstants.NAK) >= 0)
             {
                 logger.Info("NAK received for ProcessGetCurrentAirProtocolResponse command");
                 rxString = "";
@@ -3453,8 +3453,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 return;
             }
 
-            int startI = rxString.LastIndexOf((char)0x02);
-            int endI = rxString.IndexOf((char)0x03);
+            int startI = rxString.LastIndexOf(CommandConstants.STX);
+            int endI = rxString.IndexOf(CommandConstants.ETX);
             if (startI < 0)
             {
                 return;
@@ -3471,8 +3471,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             String outStr = rxString.Substring(startI + 1, endI - (startI + 1));
             logger.Info("response : {0}", outStr);
-            outStr = outStr.Replace((char)0x02, '\0');
-            outStr = outStr.Replace((char)0x03, '\0');
+            outStr = outStr.Replace(CommandConstants.STX, '\0');
+            outStr = outStr.Replace(CommandConstants.ETX, '\0');
             outStr = outStr.Trim().Replace('\0', ' ');
             outStr = outStr.Replace("[/A,1]", "");
 
@@ -3489,9 +3489,9 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             logger.Info("Processing set current air protocol message");
          
            //NAK received
-            if (rxString.IndexOf((char)0x15) >= 0)
+            if (rxString.IndexOf(CommandConstants.NAK) >= 0)
             {
-                this.ackStatus = (char)0x15;
+                this.ackStatus = CommandConstants.NAK;
                 logger.Info("NAK received for SetCurrentAirProtocol command");
                 rxString = "";
                 this.callCompleteEvent.Set();
@@ -3499,9 +3499,9 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             }
             
             //ACK received
-            if (rxString.IndexOf((char)0x06) >= 0)
+            if (rxString.IndexOf(CommandConstants.ACK) >= 0)
             {
-                this.ackStatus = (char)0x06;
+                this.ackStatus = CommandConstants.ACK;
                 logger.Info("ACK received for SetCurrentAirProtocol command");
                 rxString = "";
                 this.callCompleteEvent.Set();
@@ -3577,16 +3577,16 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             int formatNo = 0;
             String formatNoStr = "";
-            int formatNoHeader = printTemplateStr.IndexOf((char)27 + "YS,");
+            int formatNoHeader = printTemplateStr.IndexOf(CommandConstants.ESC + "YS,");
             logger.Info("formatNoHeader : " + formatNoHeader.ToString());
             if (formatNoHeader < 0)
             {
                 return 0;
             }
 
-            formatNoStr = printTemplateStr.Substring(formatNoHeader, printTemplateStr.IndexOf((char)27, formatNoHeader + 1) - formatNoHeader);
+            formatNoStr = printTemplateStr.Substring(formatNoHeader, printTemplateStr.IndexOf(CommandConstants.ESC, formatNoHeader + 1) - formatNoHeader);
             logger.Info("Format no string : " + formatNoStr);
-            formatNoStr = formatNoStr.Replace((char)27 + "YS,", "");
+            formatNoStr = formatNoStr.Replace(CommandConstants.ESC + "YS,", "");
             logger.Info("Format no string : " + formatNoStr);
             
             formatNo = int.Parse(formatNoStr);
@@ -3675,7 +3675,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     // A number is taken if any template has "ESC YS," followed by it either plain
                     // or zero-padded to three digits. For example, 7 matches "YS,7" and "YS,007".
                     // The plain-form test is a prefix match, so 1 also matches "YS,12".
-                    if (allTemplateStr[aa].Contains((char)27 + "YS," + formatNo.ToString()) || allTemplateStr[aa].Contains((char)27 + "YS," + formatNo.ToString("000")))
+                    if (allTemplateStr[aa].Contains(CommandConstants.ESC + "YS," + formatNo.ToString()) || allTemplateStr[aa].Contains(CommandConstants.ESC + "YS," + formatNo.ToString("000")))
                     {
                         break;
                     }
@@ -3790,7 +3790,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         private bool IsBarcodeField(String fieldCmdString)
         {
             // Barcode fields start with ESC B, ESC D or ESC VC.
-            if (fieldCmdString.StartsWith(((char)27).ToString() + "B") || fieldCmdString.StartsWith(((char)27).ToString() + "D") || fieldCmdString.StartsWith(((char)27).ToString() + "VC"))
+            if (fieldCmdString.StartsWith(CommandConstants.ESC.ToString() + "B") || fieldCmdString.StartsWith(CommandConstants.ESC.ToString() + "D") || fieldCmdString.StartsWith(CommandConstants.ESC.ToString() + "VC"))
             {
                 return true;
             }
@@ -3807,7 +3807,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// <returns></returns>
         private bool IsRFIDField(String fieldCmdString)
         {
-            if (fieldCmdString.StartsWith(((char)27).ToString() + "IP0"))
+            if (fieldCmdString.StartsWith(CommandConstants.ESC.ToString() + "IP0"))
             {
                 return true;
             }
@@ -3827,167 +3827,167 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             // Order matters: the checks are prefix matches, so the shorter "B0" to "B6" and "D0"
             // to "D6" prefixes are tested before the longer BD and BT forms that share their
             // leading letter.
-            if (cmdStr.StartsWith(((char)27).ToString() + "B0"))
+            if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "B0"))
             {
                 return "NW-7（Codabar) (Ratio 1:3)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "B1"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "B1"))
             {
                 return "CODE39 (Ratio 1:3)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "B2"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "B2"))
             {
                 return "Interleaved 2 of 5 (Ratio 1:3)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "B3"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "B3"))
             {
                 return "JAN/EAN-13 (Fixed)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "B4"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "B4"))
             {
                 return "JAN/EAN-8 (Fixed)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "B5"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "B5"))
             {
                 return "Industrial 2 of 5 (Ratio 1:3)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "B6"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "B6"))
             {
                 return "Matrix 2 of 5 (Ratio 1:3)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BA"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BA"))
             {
                 return "MSI (Fixed)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BC"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BC"))
             {
                 return "CODE93 (Fixed)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BE"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BE"))
             {
                 return "UPC-E (Fixed)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BF"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BF"))
             {
                 return "Bookland (Fixed)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BG"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BG"))
             {
                 return "CODE128 (Fixed)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BH"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BH"))
             {
                 return "UPC-A (Fixed)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BI"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BI"))
             {
                 return "UCC/EAN128 (Fixed)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BP"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BP"))
             {
                 return "Postnet (Ration 1:3)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "D0"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "D0"))
             {
                 return "NW-7（Codabar）(Ratio 1:2)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "D1"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "D1"))
             {
                 return "CODE39 (Ratio 1:2)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "D2"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "D2"))
             {
                 return "Interleaved 2 of 5 (Ratio 1:2)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "D3"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "D3"))
             {
                 return "JAN/EAN-13 (Fixed)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "D4"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "D4"))
             {
                 return "JAN/EAN-8 (Fixed)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "D5"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "D5"))
             {
                 return "Industrial 2 of 5 (Ratio 1:2)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "D6"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "D6"))
             {
                 return "Matrix 2 of 5 (Ratio 1:2)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "DH"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "DH"))
             {
                 return "UPC-A (Fixed)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BD0"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BD0"))
             {
                 return "NW-7（Codabar）(Ratio 2:5)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BD1"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BD1"))
             {
                 return "CODE39 (Ratio 2:5)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BD2"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BD2"))
             {
                 return "Interleaved 2 of 5 (Ratio 2:5)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BD3"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BD3"))
             {
                 return "JAN/EAN-13 (Fixed)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BD4"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BD4"))
             {
                 return "JAN/EAN-8 (Fixed)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BD5"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BD5"))
             {
                 return "Industrial 2 of 5 (Ratio 2:5)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BD6"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BD6"))
             {
                 return "Matrix 2 of 5 (Ratio 2:5)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BDH"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BDH"))
             {
                 return "UPC-A (Fixed)";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BT0"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BT0"))
             {
                 return "NW-7 CodeBar";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BT1"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BT1"))
             {
                 return "CODE39";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BT2"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BT2"))
             {
                 return "Interleaved 2 of 5";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BT5"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BT5"))
             {
                 return "Industrial 2 of 5";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BT6"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BT6"))
             {
                 return "Matrix 2 of 5" ;
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BQ"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BQ"))
             {
                 return "2D QR Code";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "VC"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "VC"))
             {
                 return "2D Veri Code";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BV"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BV"))
             {
                 return "2D MAXI Code";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BK"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BK"))
             {
                 return "2D PDF417 Code";
             }
-            else if (cmdStr.StartsWith(((char)27).ToString() + "BX"))
+            else if (cmdStr.StartsWith(CommandConstants.ESC.ToString() + "BX"))
             {
                 return "2D Data Matrix Code";
             }
