@@ -155,7 +155,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
          {
             // discoveryTime starts at MinValue, so the first scan runs at once. Later scans run
             // once per discoveryInterval, checked every 100 ms.
-            if (((TimeSpan)(DateTime.Now - discoveryTime)).TotalSeconds < discoveryInterval)
+            if ((DateTime.Now - discoveryTime).TotalSeconds < discoveryInterval)
             {
                Thread.Sleep(100);
                continue;
@@ -187,18 +187,14 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             for (i = 0; i < nCount; i++)
             {
                PrinterInfo information = new PrinterInfo();
-               information.printerName = al_printer[i][1];
-               information.printerType = al_printer[i][3];
+               information.printerName = al_printer[i][(int)IxneVik.eResultIdx.eName];
+               information.printerType = al_printer[i][(int)IxneVik.eResultIdx.eType];
                // IPAddress.Parse throws on a bad address, which ends the discovery thread.
-               information.macAddress = al_printer[i][2].Replace(':', '-');
-               information.ipAddress = IPAddress.Parse(al_printer[i][0]);
+               information.macAddress = al_printer[i][(int)IxneVik.eResultIdx.eMAC].Replace(':', '-');
+               information.ipAddress = IPAddress.Parse(al_printer[i][(int)IxneVik.eResultIdx.eIP]);
 
-               bool isLockTaken = false;
-               object objLock = null;
-               try
+               lock (this.printers.SyncRoot)
                {
-                  Monitor.Enter(objLock = this.printers.SyncRoot, ref isLockTaken);
-
                   // A printer is new only if both its MAC and its IP differ from every known
                   // entry. A known printer only has its last-seen time refreshed.
                   if (this.IsPrinterExist(information) == true)
@@ -218,13 +214,6 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                      }
 
                      Thread.Sleep(100);
-                  }
-               }
-               finally
-               {
-                  if (isLockTaken == true)
-                  {
-                     Monitor.Exit(objLock);
                   }
                }
             }
@@ -247,7 +236,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             if (printInfo.macAddress == information.macAddress)
             {
                DateTime lastFind = (DateTime)this.printers[printInfo];
-               return ((TimeSpan)(DateTime.Now - lastFind)).TotalSeconds <= 30.0;
+               return (DateTime.Now - lastFind).TotalSeconds <= 30.0;
             }
          }
 
