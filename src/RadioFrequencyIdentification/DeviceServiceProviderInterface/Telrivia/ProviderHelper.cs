@@ -212,15 +212,15 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             }
             for (int j = 0; j < num.Length; j++)
             {
-                if ((int)num.GetValue(j) >= 10)
+                if (num[j] >= 10)
                 {
                     // Digits from 10 to 15 map to 'A' to 'F'; the modulo means a base above 16
                     // reuses those letters.
-                    hexadecimal = hexadecimal + hexVal[((int)num.GetValue(j)) % 10];
+                    hexadecimal = hexadecimal + hexVal[num[j] % 10];
                 }
                 else
                 {
-                    hexadecimal = hexadecimal + num.GetValue(j);
+                    hexadecimal = hexadecimal + num[j];
                 }
             }
             // Strips the zeros left in the unused leading slots, e.g. 255 in base 16 gives "FF".

@@ -480,7 +480,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     }
                     else
                     {
-                        resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);    
+                        resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);    
                     }
                 }
                 catch (Exception err)
@@ -521,7 +521,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         if (result != "")
                         {
                             resparam[0] = SetCommand;
-                            resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);
+                            resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                         }
                         else
                         {
@@ -697,7 +697,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// <returns></returns>
         public object[] SendGetTagDataCommand(Command command)
         {
-            logger.Info("SendGetTagDataCommand called {0}", (GetTagDataCommand)command);
+            logger.Info("SendGetTagDataCommand called {0}", command);
             object[] resparam = new object[2];
 
             lock (this)
@@ -1267,7 +1267,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     if (result.Length > 0)
                     {
                         resparam[0] = cmd;
-                        resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);
+                        resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                         return resparam;
                     }
 
@@ -1320,7 +1320,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         result = "No response for UpgradeFirmwareCommand after sending EOT command";
                         logger.Info(result);
                         resparam[0] = cmd;
-                        resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);
+                        resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                         return resparam;
                     }
                     this.SendCommand(moduleContent);
@@ -1349,7 +1349,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                             result = "No response for UpgradeFirmwareCommand after sending EOT command";
                             logger.Info(result);
                             resparam[0] = cmd;
-                            resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);
+                            resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                             return resparam;
                         }
                         this.delay(100, 100);
@@ -1377,7 +1377,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                             result = "No response for UpgradeFirmwareCommand after sending RUP " + i + " content";
                             logger.Info(result);
                             resparam[0] = cmd;
-                            resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);
+                            resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                             return resparam;
                         }
                     }
@@ -1389,7 +1389,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     if (result.Length > 0)
                     {
                         resparam[0] = cmd;
-                        resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);
+                        resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                         return resparam;
                     }
 
@@ -1420,7 +1420,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// <returns></returns>
         public object[] SendGetCurrentPrintTemplateNameCommand(Command command)
         {
-            logger.Info("SendGetCurrentPrintTemplateName called {0}", (GetCurrentPrintTemplateNameCommand)command);
+            logger.Info("SendGetCurrentPrintTemplateName called {0}", command);
             object[] resparam = new object[2];
 
             lock (this)
@@ -1477,7 +1477,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// <returns></returns>
         public object[] SendSetCurrentPrintTemplateNameCommand(Command command)
         {
-            logger.Info("SendSetCurrentPrintTemplateName called {0}", (SetCurrentPrintTemplateNameCommand)command);
+            logger.Info("SendSetCurrentPrintTemplateName called {0}", command);
             object[] resparam = new object[2];
 
             lock (this)
@@ -1522,7 +1522,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// <returns></returns>
         public object[] SendGetAllPrintTemplateNamesCommand(Command command)
         {
-            logger.Info("SendGetAllPrintTemplateNamesCommand called {0}", (GetAllPrintTemplateNamesCommand)command);
+            logger.Info("SendGetAllPrintTemplateNamesCommand called {0}", command);
             object[] resparam = new object[2];
 
             lock (this)
@@ -1554,7 +1554,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         if (logger.CurrentLevel >= EventLevel.Info)
                             logger.Info(result);
                         resparam[0] = cmd;
-                        resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);
+                        resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                         return resparam;
                     }
                     cmd.Response = new GetAllPrintTemplateNamesResponse(this.printTempateNames);
@@ -1581,7 +1581,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// <returns></returns>
         public object[] SendGetPrintTemplateCommand(Command command)
         {
-            logger.Info("SendGetPrintTemplateCommand called {0}", (GetPrintTemplateCommand)command);
+            logger.Info("SendGetPrintTemplateCommand called {0}", command);
             object[] resparam = new object[2];
 
             lock (this)
@@ -1617,7 +1617,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         if (logger.CurrentLevel >= EventLevel.Info)
                             logger.Info(result);
                         resparam[0] = cmd;
-                        resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);
+                        resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                         return resparam;
                     }
                     // An empty template is returned only when ackStatus holds NAK.
@@ -1652,7 +1652,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// <returns></returns>
         public object[] SendGetAllPrintTemplatesCommand(Command command)
         {
-            logger.Info("SendGetAllPrintTemplatesCommand called {0}", (GetAllPrintTemplatesCommand)command);
+            logger.Info("SendGetAllPrintTemplatesCommand called {0}", command);
             object[] resparam = new object[2];
 
             lock (this)
@@ -1683,7 +1683,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         if (logger.CurrentLevel >= EventLevel.Info)
                             logger.Info(result);
                         resparam[0] = cmd;
-                        resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);
+                        resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                         return resparam;
                     }
                     cmd.Response = new GetAllPrintTemplatesResponse(this.printTemplates);
@@ -1710,7 +1710,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// <returns></returns>
         public object[] SendRemovePrintTemplateCommand(Command command)
         {
-            logger.Info("SendRemovePrintTemplateCommand called {0}", (RemovePrintTemplateCommand)command);
+            logger.Info("SendRemovePrintTemplateCommand called {0}", command);
             object[] resparam = new object[2];
 
             lock (this)
@@ -1732,7 +1732,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         result = "The template name '" + cmd.TemplateName + "' does not exist";
                         logger.Error(result);
                         resparam[0] = cmd;
-                        resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);
+                        resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                         return resparam;
                     }
 
@@ -1753,7 +1753,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         result = "Invalid template content";
                         logger.Error(result);
                         resparam[0] = cmd;
-                        resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);
+                        resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                         return resparam;
                     }
                     // The format number is the text between "ESC YS," and the next ESC. For
@@ -1789,7 +1789,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         if (logger.CurrentLevel >= EventLevel.Info)
                             logger.Info(result);
                         resparam[0] = cmd;
-                        resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);
+                        resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                         return resparam;
                     }
 
@@ -1797,7 +1797,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     {
                         result = "NAK response from the printer";
                         resparam[0] = cmd;
-                        resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);
+                        resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                         return resparam;
                     }
                     cmd.Response = new RemovePrintTemplateResponse();
@@ -1824,7 +1824,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// <returns></returns>
         public object[] SendAddPrintTemplateCommand(Command command)
         {
-            logger.Info("SendAddPrintTemplateCommand called {0}", (AddPrintTemplateCommand)command);
+            logger.Info("SendAddPrintTemplateCommand called {0}", command);
             object[] resparam = new object[2];
 
             lock (this)
@@ -1850,7 +1850,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         result = "Invalid template content";
                         logger.Error(result);
                         resparam[0] = cmd;
-                        resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);
+                        resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                         return resparam;
                     }
 
@@ -1878,7 +1878,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         result = "The template name '" + templateNameStr + "' already exist";
                         logger.Error(result);
                         resparam[0] = cmd;
-                        resparam[1] = new CommandError(ErrorCode.UnknownError, (String)result, ErrorCode.UnknownError.Value.ToString(), null);
+                        resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                         return resparam;
                     }
                     logger.Info("Template name '" + templateNameStr + "' does not exist");
@@ -1939,7 +1939,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// <returns></returns>
         public object[] SendGetStandardisePrintTemplateCommand(Command command)
         {
-            logger.Info("SendGetStandardisePrintTemplateCommand called {0}", (GetStandardizedPrintTemplateCommand)command);
+            logger.Info("SendGetStandardisePrintTemplateCommand called {0}", command);
             object[] resparam = new object[2];
 
             lock (this)

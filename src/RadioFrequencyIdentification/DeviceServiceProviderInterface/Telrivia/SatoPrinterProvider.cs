@@ -193,7 +193,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             {
                 if (providerPropMetadataCollection[propKey] != null)
                 {
-                    SatoPrinterProvider.providerPropertyValues.Add(propKey, (Object)providerPropMetadataCollection[propKey].DefaultValue);
+                    SatoPrinterProvider.providerPropertyValues.Add(propKey, providerPropMetadataCollection[propKey].DefaultValue);
                 }
                 else
                 {
