@@ -382,17 +382,14 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 return null;
             }
 
-            Attribute attr;
-
             if (Attribute.IsDefined(member, typeof(CustomCommandAttribute)))
             {
-                foreach (Attribute attr1 in Attribute.GetCustomAttributes(member, typeof(CustomCommandAttribute)))
+                foreach (Attribute attr in Attribute.GetCustomAttributes(member, typeof(CustomCommandAttribute)))
                 {
                     // An empty commandName matches the first command attribute found, and that
                     // attribute is returned.
-                    if (commandName.Length == 0 || ((CustomCommandAttribute)attr1).Command.Name.ToUpper() == commandName.ToUpper())
+                    if (commandName.Length == 0 || ((CustomCommandAttribute)attr).Command.Name.ToUpper() == commandName.ToUpper())
                     {
-                        attr = attr1;
                         return (CustomCommandAttribute)attr;
                     }
                 }
@@ -410,13 +407,10 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 return null;
             }
 
-            Attribute attr;
-
-            foreach (Attribute attr1 in Attribute.GetCustomAttributes(member, typeof(ParameterAttribute)))
+            foreach (Attribute attr in Attribute.GetCustomAttributes(member, typeof(ParameterAttribute)))
             {
-                if (((ParameterAttribute)attr1).Parameter.Name.ToUpper() == paramName.ToUpper())
+                if (((ParameterAttribute)attr).Parameter.Name.ToUpper() == paramName.ToUpper())
                 {
-                    attr = attr1;
                     return (ParameterAttribute)attr;
                 }
             }
@@ -441,7 +435,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
         private Boolean IsCustomCommandExist(String commandName)
         {
-            Type type = (new CommandConstants()).GetType();
+            Type type = typeof(CommandConstants);
             MemberInfo[] miMembers = type.GetMembers();
 
             foreach (MemberInfo member in miMembers)
@@ -463,21 +457,19 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
         private MemberInfo GetCustomMember(String commandName)
         {
-            Type type = (new CommandConstants()).GetType();
+            Type type = typeof(CommandConstants);
             MemberInfo[] miMembers = type.GetMembers();
-            MemberInfo member;
-            foreach (MemberInfo member1 in miMembers)
+            foreach (MemberInfo member in miMembers)
             {
-                if (Attribute.IsDefined(member1, typeof(CustomCommandAttribute)))
+                if (Attribute.IsDefined(member, typeof(CustomCommandAttribute)))
                 {
-                    foreach (Attribute attr1 in Attribute.GetCustomAttributes(member1, typeof(CustomCommandAttribute)))
+                    foreach (Attribute attr in Attribute.GetCustomAttributes(member, typeof(CustomCommandAttribute)))
                     {
                         // An empty name returns the first member that carries any
                         // CustomCommandAttribute. GetCommandHelp relies on this for its "all
                         // commands" case.
-                        if (commandName.Length == 0 || ((CustomCommandAttribute)attr1).Command.Name.ToUpper() == commandName.ToUpper())
+                        if (commandName.Length == 0 || ((CustomCommandAttribute)attr).Command.Name.ToUpper() == commandName.ToUpper())
                         {
-                            member = member1;
                             return member;
                         }
                     }
@@ -492,7 +484,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             logger.Info("GetCommandHelp called " + requestedCmdHelp);
 
-            Type type = (new CommandConstants()).GetType();
+            Type type = typeof(CommandConstants);
 
             MemberInfo[] miMembers = type.GetMembers();
 
@@ -526,17 +518,17 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         string cmdParamsDetail = "";
                         bool cmdValid = true;
 
-                        foreach (Attribute attr1 in Attribute.GetCustomAttributes(member))
+                        foreach (Attribute attr in Attribute.GetCustomAttributes(member))
                         {
-                            if (attr1.GetType() == typeof(CustomCommandAttribute))
+                            if (attr.GetType() == typeof(CustomCommandAttribute))
                             {
                                 // A member whose command attribute does not match the requested
                                 // name is dropped entirely, including any parameter attributes
                                 // already read for it.
-                                if (requestedCmdHelp.Length == 0 || ((CustomCommandAttribute)attr1).Command.Name.ToUpper() == requestedCmdHelp.ToUpper())
+                                if (requestedCmdHelp.Length == 0 || ((CustomCommandAttribute)attr).Command.Name.ToUpper() == requestedCmdHelp.ToUpper())
                                 {
-                                    cmdName += ((CustomCommandAttribute)attr1).Command.Name;
-                                    cmdDescr = ((CustomCommandAttribute)attr1).Command.Description;
+                                    cmdName += ((CustomCommandAttribute)attr).Command.Name;
+                                    cmdDescr = ((CustomCommandAttribute)attr).Command.Description;
                                 }
                                 else
                                 {
@@ -544,16 +536,16 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                                     break;
                                 }
                             }
-                            else if (attr1.GetType() == typeof(ParameterAttribute))
+                            else if (attr.GetType() == typeof(ParameterAttribute))
                             {
                                 if (cmdParams.Trim().Length != 0) cmdParams += ", ";
-                                cmdParams += ((ParameterAttribute)attr1).Parameter.DataType;
-                                cmdParams = cmdParams + " " + ((ParameterAttribute)attr1).Parameter.Name;
+                                cmdParams += ((ParameterAttribute)attr).Parameter.DataType;
+                                cmdParams = cmdParams + " " + ((ParameterAttribute)attr).Parameter.Name;
 
-                                cmdParamsDetail += "\n\tName            : " + ((ParameterAttribute)attr1).Parameter.Name + "\n";
-                                cmdParamsDetail += "\tDescription     : " + ((ParameterAttribute)attr1).Parameter.Description + "\n";
-                                cmdParamsDetail += "\tData Type       : " + ((ParameterAttribute)attr1).Parameter.DataType + "\n";
-                                cmdParamsDetail += "\tPossible Vlaues : " + ((ParameterAttribute)attr1).Parameter.PossibleValues + "\n";
+                                cmdParamsDetail += "\n\tName            : " + ((ParameterAttribute)attr).Parameter.Name + "\n";
+                                cmdParamsDetail += "\tDescription     : " + ((ParameterAttribute)attr).Parameter.Description + "\n";
+                                cmdParamsDetail += "\tData Type       : " + ((ParameterAttribute)attr).Parameter.DataType + "\n";
+                                cmdParamsDetail += "\tPossible Vlaues : " + ((ParameterAttribute)attr).Parameter.PossibleValues + "\n";
 
                             }
                         }
@@ -590,7 +582,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             Hashtable ht = new Hashtable();
 
-            Type type = (new CommandConstants()).GetType();
+            Type type = typeof(CommandConstants);
 
             MemberInfo[] miMembers = type.GetMembers();
             logger.Info("No of members : " + miMembers.Length);
@@ -599,13 +591,13 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             {
                 logger.Info("Member name : " + member.Name);
 
-                foreach (Attribute attr1 in Attribute.GetCustomAttributes(member))
+                foreach (Attribute attr in Attribute.GetCustomAttributes(member))
                 {
-                    if (attr1.GetType() == typeof(CustomCommandAttribute))
+                    if (attr.GetType() == typeof(CustomCommandAttribute))
                     {
                         // Hashtable.Add throws on a duplicate key, so two members that declare the
                         // same command name make this call fail.
-                        ht.Add(((CustomCommandAttribute)attr1).Command.Name, ((CustomCommandAttribute)attr1).Command.Description);
+                        ht.Add(((CustomCommandAttribute)attr).Command.Name, ((CustomCommandAttribute)attr).Command.Description);
                     }
                 }
             }
