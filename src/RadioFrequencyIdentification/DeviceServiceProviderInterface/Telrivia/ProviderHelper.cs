@@ -98,13 +98,10 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             // reverses it, and the type must be [Serializable] or Serialize throws.
             BinaryFormatter formatter = new BinaryFormatter();
             MemoryStream stream = new MemoryStream();
-            string binString = null;
             //serialize the object
             formatter.Serialize(stream, obj);
             //change byte array into base64-string
-            binString = Convert.ToBase64String(stream.ToArray());
-            //return base64-string
-            return binString;
+            return Convert.ToBase64String(stream.ToArray());
         }
 
         /// <summary>
@@ -114,15 +111,12 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         {
             // Throws FormatException on text that is not Base64 and SerializationException on
             // bytes that are not a BinaryFormatter stream.
-            object obj = null;
             //change base64-string into memory stream
             MemoryStream ms = new MemoryStream(Convert.FromBase64String(binStr));
             //create binary formatter
             BinaryFormatter bf = new BinaryFormatter();
             //deserialize object
-            obj = bf.Deserialize(ms);
-            //return object
-            return obj;
+            return bf.Deserialize(ms);
         }
 
         /// <summary>

@@ -414,7 +414,6 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             {
                 try
                 {
-                    StringBuilder cmdBuff = new StringBuilder();
                     GetPropertyCommand GetCommand = (GetPropertyCommand)command;
                     string result = "";
                     if (GetCommand.PropertyKey.PropertyName.ToUpper() == ("Vendor").ToUpper())
@@ -507,7 +506,6 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             {
                 try
                 {
-                    StringBuilder cmdBuff = new StringBuilder();
                     SetPropertyCommand SetCommand = (SetPropertyCommand)command;
                     string result = "";
                     if (!isConnectionAlive())
@@ -1428,7 +1426,6 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 try
                 {
                     GetCurrentPrintTemplateNameCommand cmd = (GetCurrentPrintTemplateNameCommand)command;
-                    StringBuilder sndCommand = new StringBuilder();
                     // The printer's template list is checked, and the stored name is cleared when
                     // the template is no longer on the printer. The cleared name is not saved to
                     // the file.
