@@ -478,7 +478,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// <summary>
         /// ESC A ESC CCn ESC BJS ESC Z: prints the memory card status.
         /// </summary>
-        public string DerivePrintMemCardStautsCommand(VendorSpecificInformation p)
+        public string DerivePrintMemCardStatusCommand(VendorSpecificInformation p)
         {
             StringBuilder sb = Esc(new StringBuilder(), CommandConstants.CC, Required(p, "CardSlot"));
             return Job(Esc(sb, "BJS", ""));

@@ -197,11 +197,11 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             // leaves every slot zero and returns an empty string.
             int[] num = new int[32];
             int i = 32;
-            int yushu;
+            int remainder;
             while (iDec > 0)
             {
-                yushu = iDec % numbase;
-                num[--i] = (yushu);
+                remainder = iDec % numbase;
+                num[--i] = remainder;
                 iDec /= numbase;
             }
             for (int j = 0; j < num.Length; j++)
@@ -278,11 +278,11 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         {
             bool canPing = true;
             PingReply reply;
-            using (Ping ping1 = new Ping())
+            using (Ping ping = new Ping())
             {
                 // Waits at most 120 ms. Only unreachable or timed-out replies count as failure;
                 // other non-success statuses still return true, and a PingException is not caught.
-                reply = ping1.Send(ipAddress,120);
+                reply = ping.Send(ipAddress,120);
             }
             if (reply.Status == IPStatus.DestinationUnreachable ||
                    reply.Status == IPStatus.TimedOut)

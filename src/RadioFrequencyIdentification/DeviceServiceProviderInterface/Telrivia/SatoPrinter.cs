@@ -250,12 +250,12 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         private ProviderHelper helper = ProviderHelper.getInstance();
         private BaseCommand baseCommand;
 
-        public SatoPrinter(ConnectionInformation deviceInfo, ILogger logger)
+        public SatoPrinter(ConnectionInformation connectionInformation, ILogger logger)
         {
             this.logger = logger;
-            TcpTransportSettings transportSetting = (TcpTransportSettings)deviceInfo.TransportSettings;
+            TcpTransportSettings transportSetting = (TcpTransportSettings)connectionInformation.TransportSettings;
             deviceId = helper.GetMacAddress(transportSetting.Host);
-            this.deviceInfo = new DeviceInformation(deviceId, deviceInfo, null);
+            this.deviceInfo = new DeviceInformation(deviceId, connectionInformation, null);
             // At construction myCommLayer is still null and defaultPropertyProfile is unset, so
             // this stores null; the getter only returns live values once a connection has created
             // the comm layer.

@@ -113,7 +113,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// <summary>
         /// print template name collection read from the printer
         /// </summary>
-        private Collection<string> printTempateNames = new Collection<string>();
+        private Collection<string> printTemplateNames = new Collection<string>();
 
         /// <summary>
         /// print template read from the printer
@@ -994,7 +994,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     }
                     else if (cmd.Name.ToUpper() == "PRINT_MEM_CARD_STATUS")
                     {
-                        String printMemCardStatusCmdStr = cmdHelper.DerivePrintMemCardStautsCommand(cmd.VendorDefinedParameters);
+                        String printMemCardStatusCmdStr = cmdHelper.DerivePrintMemCardStatusCommand(cmd.VendorDefinedParameters);
                         cmdBuffer = new StringBuilder();
                         cmdBuffer.Append(printMemCardStatusCmdStr);
                         isSndCommand = true;
@@ -1085,9 +1085,9 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     }
                     else if (cmd.Name.ToUpper() == "SET_ANTENNA_OUTPUT_POWER")
                     {
-                        string ouputPowerCmd = cmdHelper.DeriveSetAntennaOutputPowerCommand(cmd.VendorDefinedParameters);
+                        string outputPowerCmd = cmdHelper.DeriveSetAntennaOutputPowerCommand(cmd.VendorDefinedParameters);
                         cmdBuffer = new StringBuilder();
-                        cmdBuffer.Append(ouputPowerCmd);
+                        cmdBuffer.Append(outputPowerCmd);
                         isSndCommand = true;
                     }
                     else if (cmd.Name.ToUpper() == "RFID_CONFIGURATION")
@@ -1526,7 +1526,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             {
                 try
                 {
-                    this.printTempateNames.Clear();
+                    this.printTemplateNames.Clear();
                     string result = "";
                     GetAllPrintTemplateNamesCommand cmd = (GetAllPrintTemplateNamesCommand)command;
                     StringBuilder sndCommand = new StringBuilder();
@@ -1554,7 +1554,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                         resparam[1] = new CommandError(ErrorCode.UnknownError, result, ErrorCode.UnknownError.Value.ToString(), null);
                         return resparam;
                     }
-                    cmd.Response = new GetAllPrintTemplateNamesResponse(this.printTempateNames);
+                    cmd.Response = new GetAllPrintTemplateNamesResponse(this.printTemplateNames);
                     resparam[0] = cmd;
                     resparam[1] = null;
                 }
@@ -1585,7 +1585,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             {
                 try
                 {
-                    this.printTempateNames.Clear();
+                    this.printTemplateNames.Clear();
                     string result = "";
                     GetPrintTemplateCommand cmd = (GetPrintTemplateCommand)command;
                     StringBuilder sndCommand = new StringBuilder();
@@ -2387,28 +2387,28 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             try
             {
                 ackStatus = '\0';
-                int airProtoclInt = -1;
+                int airProtocolNo = -1;
                 // Only these four exact strings are accepted; anything else returns an error text
                 // without contacting the printer. The index goes into "/A,2,<n>". For example "GEN
                 // 2" sends "/A,2,2".
                 if ("EPC Class 0" == airProtocol)
                 {
-                    airProtoclInt = 0;
+                    airProtocolNo = 0;
                 }
                 else if ("EPC Class 1" == airProtocol)
                 {
-                    airProtoclInt = 1;
+                    airProtocolNo = 1;
                 }
                 else if ("GEN 2" == airProtocol)
                 {
-                    airProtoclInt = 2;
+                    airProtocolNo = 2;
                 }
                 else if ("EPC Class 1.19(UCODE)" == airProtocol)
                 {
-                    airProtoclInt = 3;
+                    airProtocolNo = 3;
                 }
 
-                if (airProtoclInt < 0)
+                if (airProtocolNo < 0)
                 {
                     result = "Wrong air protocol specified '" + airProtocol + "'";
                     return result;
@@ -2418,7 +2418,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 cmdBuff.Append("A");
                 cmdBuff.Append(CommandConstants.ESC);
                 cmdBuff.Append("/A");
-                cmdBuff.Append(",2," + airProtoclInt.ToString());
+                cmdBuff.Append(",2," + airProtocolNo.ToString());
                 cmdBuff.Append(CommandConstants.ESC);
                 cmdBuff.Append("Z");
                 currentPrinterCommand = ProviderCommand.SetCurrentAirProtocol;
@@ -2513,13 +2513,13 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         /// <summary>
         /// Sleep system to complete delay realization
         /// </summary>
-        /// <param name="miliseconds">Total delay time</param>
+        /// <param name="milliseconds">Total delay time</param>
         /// <param name="interval">Single delay time</param>
-        private void delay(int miliseconds, int interval)
+        private void delay(int milliseconds, int interval)
         {
             // Sleeps in steps of the interval. For example, 100 and 100 give one 100 ms sleep, and
             // 250 and 100 give three sleeps, 300 ms in all.
-            for (int i = 0; i < miliseconds; i = i + interval)
+            for (int i = 0; i < milliseconds; i = i + interval)
             {
                 System.Threading.Thread.Sleep(interval);
             }
@@ -2666,14 +2666,14 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             }
             if (!this.isNXPrinter)
             {
-                String bufStr2 = rxString.Substring(headerStringIndex, trailerIndex - headerStringIndex + 1);
-                logger.Info("System version string : " + bufStr2);
-                logger.Info("Length : " + bufStr2.Length.ToString());
+                String versionStr = rxString.Substring(headerStringIndex, trailerIndex - headerStringIndex + 1);
+                logger.Info("System version string : " + versionStr);
+                logger.Info("Length : " + versionStr.Length.ToString());
 
                 // The non-NX version reply must be exactly 52 characters including STX and ETX.
                 // Any other length is discarded without setting enquiryEvent, so Open times out
                 // after dataWaitTime.
-                if (bufStr2.Length != 52)
+                if (versionStr.Length != 52)
                 {
                     rxString = "";
                     return;
@@ -2682,25 +2682,25 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 // STX and ETX become '\0' so Trim can strip them at the ends, then any remaining
                 // '\0' becomes a space. The first 16 characters hold the main controller firmware
                 // version.
-                bufStr2 = bufStr2.Replace(CommandConstants.STX, '\0');
-                bufStr2 = bufStr2.Replace(CommandConstants.ETX, '\0');
-                bufStr2 = bufStr2.Trim().Replace('\0', ' ');
-                string maincontrollFirmwareVersion = bufStr2.Substring(0, 16).Trim();
+                versionStr = versionStr.Replace(CommandConstants.STX, '\0');
+                versionStr = versionStr.Replace(CommandConstants.ETX, '\0');
+                versionStr = versionStr.Trim().Replace('\0', ' ');
+                string mainControllerFirmwareVersion = versionStr.Substring(0, 16).Trim();
 
-                properties.firmware = maincontrollFirmwareVersion;
+                properties.firmware = mainControllerFirmwareVersion;
                 logger.Info("Printer firmware : {0}", properties.firmware);
             }
             else
             {
                 // NX printers answer with text lines. The firmware is the rest of the first line
                 // that contains "MAIN FW Ver".
-                String[] lineNoList = rxString.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
-                foreach (String lineNo in lineNoList)
+                String[] lines = rxString.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+                foreach (String line in lines)
                 {
-                    if (lineNo.Contains("MAIN FW Ver"))
+                    if (line.Contains("MAIN FW Ver"))
                     {
-                        String maincontrollFirmwareVersion = lineNo.Replace("MAIN FW Ver:","");
-                        properties.firmware = maincontrollFirmwareVersion;
+                        String mainControllerFirmwareVersion = line.Replace("MAIN FW Ver:","");
+                        properties.firmware = mainControllerFirmwareVersion;
                         logger.Info("Printer firmware : {0}", properties.firmware);
                         break;
                     }
@@ -3117,11 +3117,11 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     // Names are split on commas. Empty entries are dropped, and control characters
                     // 0x01 and 0x08 are stripped, the same way SendGetPrintTemplateCommand cleans
                     // the name it sends, so the two match when compared.
-                    this.printTempateNames.Add(templateNameList[i].Replace("\x1","").Replace('\x8'.ToString(),"").Trim());
+                    this.printTemplateNames.Add(templateNameList[i].Replace("\x1","").Replace('\x8'.ToString(),"").Trim());
                 }
             }
 
-            logger.Info("Template available : " + this.printTempateNames.Count.ToString());
+            logger.Info("Template available : " + this.printTemplateNames.Count.ToString());
 
             rxString = "";
             this.callCompleteEvent.Set();
@@ -3188,14 +3188,14 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             this.printTemplate = outStr.Replace("[/G,4]", "");
             logger.Info("Print template string : " + this.printTemplate);
 
-            StringBuilder replaceStr1 = new StringBuilder();
-            replaceStr1.Append(CommandConstants.ESC);
-            replaceStr1.Append(CommandConstants.ESC);
-            replaceStr1.Append("Z");
-            StringBuilder replaceStr2 = new StringBuilder();
-            replaceStr2.Append(CommandConstants.ESC);
-            replaceStr2.Append("Z");
-            this.printTemplate = this.printTemplate.Replace(replaceStr1.ToString(), replaceStr2.ToString());
+            StringBuilder doubledEscZ = new StringBuilder();
+            doubledEscZ.Append(CommandConstants.ESC);
+            doubledEscZ.Append(CommandConstants.ESC);
+            doubledEscZ.Append("Z");
+            StringBuilder escZ = new StringBuilder();
+            escZ.Append(CommandConstants.ESC);
+            escZ.Append("Z");
+            this.printTemplate = this.printTemplate.Replace(doubledEscZ.ToString(), escZ.ToString());
 
             logger.Info("Print template string : " + this.printTemplate);
 
@@ -3268,14 +3268,14 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                 {
                     singlePrintTemplateStr = tmpPrintTemplateStr.Substring(0, endOfLabelIndex + 2);
 
-                    StringBuilder replaceStr1 = new StringBuilder();
-                    replaceStr1.Append(CommandConstants.ESC);
-                    replaceStr1.Append(CommandConstants.ESC);
-                    replaceStr1.Append("Z");
-                    StringBuilder replaceStr2 = new StringBuilder();
-                    replaceStr2.Append(CommandConstants.ESC);
-                    replaceStr2.Append("Z");
-                    singlePrintTemplateStr = singlePrintTemplateStr.Replace(replaceStr1.ToString(), replaceStr2.ToString());
+                    StringBuilder doubledEscZ = new StringBuilder();
+                    doubledEscZ.Append(CommandConstants.ESC);
+                    doubledEscZ.Append(CommandConstants.ESC);
+                    doubledEscZ.Append("Z");
+                    StringBuilder escZ = new StringBuilder();
+                    escZ.Append(CommandConstants.ESC);
+                    escZ.Append("Z");
+                    singlePrintTemplateStr = singlePrintTemplateStr.Replace(doubledEscZ.ToString(), escZ.ToString());
 
                     this.printTemplates.Add(Encoding.ASCII.GetBytes(singlePrintTemplateStr));
                     if (tmpPrintTemplateStr.Length > singlePrintTemplateStr.Length)
@@ -3667,16 +3667,16 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             bool formatNoNotFound = false;
             while (!formatNoNotFound)
             {
-                for (int aa = 0; aa < allTemplateStr.Count; aa++)
+                for (int templateIndex = 0; templateIndex < allTemplateStr.Count; templateIndex++)
                 {
                     // A number is taken if any template has "ESC YS," followed by it either plain
                     // or zero-padded to three digits. For example, 7 matches "YS,7" and "YS,007".
                     // The plain-form test is a prefix match, so 1 also matches "YS,12".
-                    if (allTemplateStr[aa].Contains(CommandConstants.ESC + "YS," + formatNo.ToString()) || allTemplateStr[aa].Contains(CommandConstants.ESC + "YS," + formatNo.ToString("000")))
+                    if (allTemplateStr[templateIndex].Contains(CommandConstants.ESC + "YS," + formatNo.ToString()) || allTemplateStr[templateIndex].Contains(CommandConstants.ESC + "YS," + formatNo.ToString("000")))
                     {
                         break;
                     }
-                    else if (aa == allTemplateStr.Count -1)
+                    else if (templateIndex == allTemplateStr.Count -1)
                     {
                         formatNoNotFound = true;
                     }
@@ -4070,8 +4070,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         {
             // The result is a fraction from 0 to 1, not a percent. For example, 512 of 2048
             // characters gives 0.25.
-            float percent = ((float)sentLen) / ((float)totalLen);
-            FirmwareUpgradeProgressEvent updateEvent = new FirmwareUpgradeProgressEvent(Microsoft.SensorServices.Rfid.Management.EventLevel.Info, "Updating firmware ...", percent);
+            float progress = ((float)sentLen) / ((float)totalLen);
+            FirmwareUpgradeProgressEvent updateEvent = new FirmwareUpgradeProgressEvent(Microsoft.SensorServices.Rfid.Management.EventLevel.Info, "Updating firmware ...", progress);
             handleAsynchronousFirmwareUpdate(updateEvent);
         }
 

@@ -47,9 +47,9 @@ namespace Microsoft.SensorServices.Rfid.Dspi.ProviderLibrary
             if (commands2Functions == null)
             {
                 commands2Functions = new Hashtable(INITIAL_FUNCTIONS_SIZE);
-                Type[] type = providerAssembly.GetTypes();
+                Type[] types = providerAssembly.GetTypes();
 
-                foreach (Type t in type)
+                foreach (Type t in types)
                 {
                     // Every concrete IRSPIFunction in the provider assembly is created through its
                     // parameterless constructor and keyed by the command type it handles; a later
