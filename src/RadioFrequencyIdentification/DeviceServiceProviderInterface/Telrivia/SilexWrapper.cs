@@ -49,23 +49,23 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
         {
             // LoadLibrary is called on every use with no matching FreeLibrary, so the module
             // reference count only grows.
-            IntPtr temp = LoadLibrary("JCCAPI32.DLL");
-            IntPtr fun = GetProcAddress(temp, "JCCSearchPServer");
-            SearchPrintServerDelegate function = (SearchPrintServerDelegate)Marshal.GetDelegateForFunctionPointer(fun, typeof(SearchPrintServerDelegate));
+            IntPtr module = LoadLibrary("JCCAPI32.DLL");
+            IntPtr procAddress = GetProcAddress(module, "JCCSearchPServer");
+            SearchPrintServerDelegate function = (SearchPrintServerDelegate)Marshal.GetDelegateForFunctionPointer(procAddress, typeof(SearchPrintServerDelegate));
             return function(iPort, resultPrt, iSearchMax);
         }
         public static   bool StartupSocket()
         {
-            IntPtr temp = LoadLibrary("JCCAPI32.DLL");
-            IntPtr fun = GetProcAddress(temp, "JCCStartupSocket");
-            StartupSocketDelegate function = (StartupSocketDelegate)Marshal.GetDelegateForFunctionPointer(fun, typeof(StartupSocketDelegate));
+            IntPtr module = LoadLibrary("JCCAPI32.DLL");
+            IntPtr procAddress = GetProcAddress(module, "JCCStartupSocket");
+            StartupSocketDelegate function = (StartupSocketDelegate)Marshal.GetDelegateForFunctionPointer(procAddress, typeof(StartupSocketDelegate));
             return function();
         }
         public static   bool CleanupSocket()
         {
-            IntPtr temp = LoadLibrary("JCCAPI32.DLL");
-            IntPtr fun = GetProcAddress(temp, "JCCCleanupSocket");
-            CleanupSocketDelegate function = (CleanupSocketDelegate)Marshal.GetDelegateForFunctionPointer(fun, typeof(CleanupSocketDelegate));
+            IntPtr module = LoadLibrary("JCCAPI32.DLL");
+            IntPtr procAddress = GetProcAddress(module, "JCCCleanupSocket");
+            CleanupSocketDelegate function = (CleanupSocketDelegate)Marshal.GetDelegateForFunctionPointer(procAddress, typeof(CleanupSocketDelegate));
             return function();
         }
 #endregion
