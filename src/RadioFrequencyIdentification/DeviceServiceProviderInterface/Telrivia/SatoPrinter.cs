@@ -499,36 +499,36 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             propertyMetaDatas = new Dictionary<string, Dictionary<PropertyKey, RfidDevicePropertyMetadata>>();
             Dictionary<PropertyKey, RfidDevicePropertyMetadata> propertyMetaData;
             PropertyKey propertyKey;
-            RfidDevicePropertyMetadata rfidDevicedataType;
+            RfidDevicePropertyMetadata devicePropertyMetadata;
 
             //************************************************
             // General Group
             //************************************************
             logger.Info("InitRfidEntityMetadata, Vendor");
             propertyKey = new PropertyKey("General", "Vendor");
-            rfidDevicedataType = new RfidDevicePropertyMetadata(typeof(string), "Provider vendor", PropertyTargets.ProvidersAll, "SATO", false, false, false, false);
+            devicePropertyMetadata = new RfidDevicePropertyMetadata(typeof(string), "Provider vendor", PropertyTargets.ProvidersAll, "SATO", false, false, false, false);
             propertyMetaData = new Dictionary<PropertyKey, RfidDevicePropertyMetadata>();
-            propertyMetaData.Add(propertyKey, rfidDevicedataType);
+            propertyMetaData.Add(propertyKey, devicePropertyMetadata);
 
             logger.Info("InitRfidEntityMetadata, Name");
             propertyKey = new PropertyKey("General", "Name");
-            rfidDevicedataType = new RfidDevicePropertyMetadata(typeof(string), "Name of the device", PropertyTargets.ProvidersAll, "", /*Not optional*/true, false, false, false);
-            propertyMetaData.Add(propertyKey, rfidDevicedataType);
+            devicePropertyMetadata = new RfidDevicePropertyMetadata(typeof(string), "Name of the device", PropertyTargets.ProvidersAll, "", /*Not optional*/true, false, false, false);
+            propertyMetaData.Add(propertyKey, devicePropertyMetadata);
 
             logger.Info("InitRfidEntityMetadata, FirmwareVersion");
             propertyKey = new PropertyKey("General", "Firmware version");
-            rfidDevicedataType = new RfidDevicePropertyMetadata(typeof(string), "Version of the device firmware", PropertyTargets.ProvidersAll, "", false, false, false, false);
-            propertyMetaData.Add(propertyKey, rfidDevicedataType);
+            devicePropertyMetadata = new RfidDevicePropertyMetadata(typeof(string), "Version of the device firmware", PropertyTargets.ProvidersAll, "", false, false, false, false);
+            propertyMetaData.Add(propertyKey, devicePropertyMetadata);
 
             logger.Info("InitRfidEntityMetadata, Location");
             propertyKey = new PropertyKey("General", "Location");
-            rfidDevicedataType = new RfidDevicePropertyMetadata(typeof(string), "Location of the device", PropertyTargets.ProvidersAll, "", /*Not optional*/true, false, false, false);
-            propertyMetaData.Add(propertyKey, rfidDevicedataType);
+            devicePropertyMetadata = new RfidDevicePropertyMetadata(typeof(string), "Location of the device", PropertyTargets.ProvidersAll, "", /*Not optional*/true, false, false, false);
+            propertyMetaData.Add(propertyKey, devicePropertyMetadata);
 
             logger.Info("InitRfidEntityMetadata, Description");
             propertyKey = new PropertyKey("General", "Description");
-            rfidDevicedataType = new RfidDevicePropertyMetadata(typeof(string), "Description of the device", PropertyTargets.ProvidersAll, "", /*Not optional*/true, false, false, false);
-            propertyMetaData.Add(propertyKey, rfidDevicedataType);
+            devicePropertyMetadata = new RfidDevicePropertyMetadata(typeof(string), "Description of the device", PropertyTargets.ProvidersAll, "", /*Not optional*/true, false, false, false);
+            propertyMetaData.Add(propertyKey, devicePropertyMetadata);
 
             propertyMetaDatas.Add("General", propertyMetaData);
             //************************************************
@@ -540,13 +540,13 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             logger.Info("InitRfidEntityMetadata, AirProtocolSupported");
             propertyKey = new PropertyKey("RF", "Air Protocols Supported");
-            rfidDevicedataType = new RfidDevicePropertyMetadata(typeof(string[]), /*possible values*/"Air protocol (tag types) supported", PropertyTargets.ProvidersAll, new string[1] { "" }, false, false, false, true);
-            propertyMetaData.Add(propertyKey, rfidDevicedataType);
+            devicePropertyMetadata = new RfidDevicePropertyMetadata(typeof(string[]), /*possible values*/"Air protocol (tag types) supported", PropertyTargets.ProvidersAll, new string[1] { "" }, false, false, false, true);
+            propertyMetaData.Add(propertyKey, devicePropertyMetadata);
 
             logger.Info("InitRfidEntityMetadata, AirProtocolInUse");
             propertyKey = new PropertyKey("RF", "Air Protocols In Use");
-            rfidDevicedataType = new RfidDevicePropertyMetadata(typeof(string[]), /*possible values*/"Air protocol in use", PropertyTargets.ProvidersAll, new string[1] { "" }, /*Not optional*/true, false, false, true);
-            propertyMetaData.Add(propertyKey, rfidDevicedataType);
+            devicePropertyMetadata = new RfidDevicePropertyMetadata(typeof(string[]), /*possible values*/"Air protocol in use", PropertyTargets.ProvidersAll, new string[1] { "" }, /*Not optional*/true, false, false, true);
+            propertyMetaData.Add(propertyKey, devicePropertyMetadata);
 
             propertyMetaDatas.Add("RF", propertyMetaData);
             //************************************************
@@ -559,8 +559,8 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
             propertyKey = new PropertyKey("Command", "Request Timeout");
             // The default is 8000 and the allowed range is 0 to 99999; the unit is not stated in
             // the metadata.
-            rfidDevicedataType = new RfidDevicePropertyMetadata(typeof(int), /*possible values*/"Request timeout for any command", PropertyTargets.ProvidersAll, 8000, /*Not optional*/true, false, false, false, 0, 99999);
-            propertyMetaData.Add(propertyKey, rfidDevicedataType);
+            devicePropertyMetadata = new RfidDevicePropertyMetadata(typeof(int), /*possible values*/"Request timeout for any command", PropertyTargets.ProvidersAll, 8000, /*Not optional*/true, false, false, false, 0, 99999);
+            propertyMetaData.Add(propertyKey, devicePropertyMetadata);
 
             propertyMetaDatas.Add("Command", propertyMetaData);
             //************************************************
@@ -572,20 +572,20 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
 
             logger.Info("InitRfidEntityMetadata, IPAddress");
             propertyKey = new PropertyKey("Network", "IP Address");
-            rfidDevicedataType = new RfidDevicePropertyMetadata(typeof(string), "IP address of the device", PropertyTargets.ProvidersAll, "", false, false, false, true);
-            propertyMetaData.Add(propertyKey, rfidDevicedataType);
+            devicePropertyMetadata = new RfidDevicePropertyMetadata(typeof(string), "IP address of the device", PropertyTargets.ProvidersAll, "", false, false, false, true);
+            propertyMetaData.Add(propertyKey, devicePropertyMetadata);
 
             logger.Info("InitRfidEntityMetadata, SupportedTransportTypes");
             propertyKey = new PropertyKey("Network", "Supported Transport Types");
-            rfidDevicedataType = new RfidDevicePropertyMetadata(typeof(string[]), /*possible values*/"Supported connection type", PropertyTargets.ProvidersAll, new string[1] { "TCP" }, false, false, false, true);
-            propertyMetaData.Add(propertyKey, rfidDevicedataType);
+            devicePropertyMetadata = new RfidDevicePropertyMetadata(typeof(string[]), /*possible values*/"Supported connection type", PropertyTargets.ProvidersAll, new string[1] { "TCP" }, false, false, false, true);
+            propertyMetaData.Add(propertyKey, devicePropertyMetadata);
 
             logger.Info("InitRfidEntityMetadata, CommandPort");
             propertyKey = new PropertyKey("Network", "Command Port");
             // The default port is 9100 and the allowed range is 1000 to 65535, the highest valid
             // TCP port.
-            rfidDevicedataType = new RfidDevicePropertyMetadata(typeof(int), /*possible values*/"Port # for TCP connection type", PropertyTargets.ProvidersAll, 9100, false, false, false, true, 1000, 65535);
-            propertyMetaData.Add(propertyKey, rfidDevicedataType);
+            devicePropertyMetadata = new RfidDevicePropertyMetadata(typeof(int), /*possible values*/"Port # for TCP connection type", PropertyTargets.ProvidersAll, 9100, false, false, false, true, 1000, 65535);
+            propertyMetaData.Add(propertyKey, devicePropertyMetadata);
 
             propertyMetaDatas.Add("Network", propertyMetaData);
 
