@@ -1138,7 +1138,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     {
                         String input = cmdHelper.GetSingleParamValue(cmd.VendorDefinedParameters);
                         // Only the exact value "1" turns this on; any other value turns it off.
-                        xmlPrinter = input == "1" ? true : false;
+                        xmlPrinter = input == "1";
                     }
                     
                     //send out contents in cmdBuffer
