@@ -44,6 +44,9 @@ namespace Telrivia.Tests
 
                 Assert.Null(Set(session, "RF", "Air Protocols In Use", "EPC Class 1"));
                 Assert.Equal("EPC Class 1", session.Printer.AirProtocolInUse);
+                Assert.Null(Set(session, "RF", "Air Protocols In Use", new[] { "GEN 2" }));
+                Assert.Equal("GEN 2", session.Printer.AirProtocolInUse);
+                Assert.Null(Set(session, "RF", "Air Protocols In Use", "EPC Class 1"));
                 Assert.Equal(new[] { "EPC Class 1" }, Get(session, "RF", "Air Protocols In Use"));
                 Assert.Equal("NAK response from the printer", Set(session, "RF", "Air Protocols In Use", "EPC Class 0").Details);
                 Assert.Equal("Wrong air protocol specified 'Class 9'", Set(session, "RF", "Air Protocols In Use", "Class 9").Details);
@@ -77,6 +80,9 @@ namespace Telrivia.Tests
                 Assert.Equal(6000, current[new PropertyKey("Command", "Request Timeout")]);
                 Assert.Equal(session.Printer.Port, current[new PropertyKey("Network", "Command Port")]);
                 Assert.Equal(11, current.Count);
+
+                session.Reply(new ApplyPropertyProfileCommand(current));
+                Assert.Equal("GEN 2", session.Printer.AirProtocolInUse);
             }
         }
     }

@@ -515,7 +515,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     }
                     else
                     {
-                        result = SetProperty(SetCommand.Property.Key.PropertyName, SetCommand.Property.PropertyValue.ToString());
+                        result = SetProperty(SetCommand.Property.Key.PropertyName, SetCommand.Property.PropertyValue is string[] ? String.Join(",", (string[])SetCommand.Property.PropertyValue) : SetCommand.Property.PropertyValue.ToString());
                         if (result != "")
                         {
                             resparam[0] = SetCommand;
@@ -782,7 +782,7 @@ namespace Microsoft.RadioFrequencyIdentification.DeviceServiceProviderInterface.
                     {
                         // Each property is applied in turn. The first value rejected ends the
                         // command with its error, and the profile is not stored.
-                        string result = SetProperty(kvp.Key.PropertyName, kvp.Value.ToString());
+                        string result = SetProperty(kvp.Key.PropertyName, kvp.Value is string[] ? String.Join(",", (string[])kvp.Value) : kvp.Value.ToString());
                         if (result != "")
                         {
                             resparam[0] = cmd;
